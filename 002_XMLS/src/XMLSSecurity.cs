@@ -1,0 +1,54 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace XMLS
+{
+    public class XMLSSecurity
+    {
+        private static Byte[] Keys = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+
+        public XMLSSecurity()
+        { }
+
+        public static string EncryptDES(string encryptString, string encryptKey)
+        {
+            try
+            {
+                Byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
+                Byte[] rgbIV = Keys;
+                Byte[] inputByteArray = Encoding.UTF8.GetBytes(encryptString);
+                DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
+                System.IO.MemoryStream mStream = new System.IO.MemoryStream();
+                CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+                cStream.Write(inputByteArray, 0, inputByteArray.Length);
+                cStream.FlushFinalBlock();
+                return Convert.ToBase64String(mStream.ToArray());
+            }
+            catch
+            {
+                return encryptString;
+            }
+        }
+
+        public static string DecryptDES(string decryptString, string decryptKey)
+        {
+            try
+            {
+                Byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8));
+                Byte[] rgbIV = Keys;
+                Byte[] inputByteArray = Convert.FromBase64String(decryptString);
+                DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
+                System.IO.MemoryStream mStream = new System.IO.MemoryStream();
+                CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+                cStream.Write(inputByteArray, 0, inputByteArray.Length);
+                cStream.FlushFinalBlock();
+                return Encoding.UTF8.GetString(mStream.ToArray());
+            }
+            catch
+            {
+                return decryptString;
+            }
+        }
+    }
+}
