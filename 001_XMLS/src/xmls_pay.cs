@@ -7,7 +7,7 @@ namespace XMLS {
             string payVar   = ((XmlElement)node).GetAttribute("name");
             string payValue = ((XmlElement)node).GetAttribute("value");
             shell.VarTable[payVar] = payValue;
-            return XMLSRun.Next;
+            return XMLSRun.Continue;
         }
     }
 }

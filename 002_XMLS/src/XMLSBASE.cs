@@ -17,6 +17,15 @@ namespace XMLS
     }
 
     /// <summary>
+    /// One piece of a parsed template: Type -1 plain text, 0 {#name#}, 1 {##name#}, 2 {#!name#}.
+    /// </summary>
+    public struct ParseValue
+    {
+        public string Value;
+        public int Type;
+    }
+
+    /// <summary>
     /// Describes one stored procedure parameter; Direction uses ADO.NET ParameterDirection rather
     /// than SqlDataDirection.
     /// </summary>

@@ -59,6 +59,16 @@ namespace XMLS
         OleDb
     }
 
+    /// <summary>
+    /// Error codes for ThrowError, the same numbers the tags write as literals.
+    /// </summary>
+    public class XError
+    {
+        public const int VAR_NOT_EXISTS = 1;
+        public const int VAR_FORMAT = 3;
+        public const int VAR_BAD = 4;
+    }
+
     public enum SqlDataType { Text, VarChar, Int, DateTime, Smallint, Tinyint, Bit, Char, Float, Binary, Image, NVarChar }
     public enum SqlDataDirection { In, Out, Return }
 }

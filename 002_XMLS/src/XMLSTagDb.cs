@@ -682,7 +682,7 @@ namespace XMLS
 							}
 							else
 							{
-								sbSql.AppendFormat("{0},",values[i].Replace("'","''"));
+								sbSql.AppendFormat("'{0}',",values[i].Replace("'","''"));
 							}
 							break;
 						}

@@ -60,9 +60,7 @@ namespace XMLS
                     return TagMethodCheckRadio(shell, node, "radio");
                     
                 case "check":
-                    // "check" is passed through as the literal input type, so the markup reads
-                    // type="check", not "checkbox".
-                    return TagMethodCheckRadio(shell, node, "check");
+                    return TagMethodCheckRadio(shell, node, "checkbox");
                     
                 default:
                     return XMLSRun.Continue;

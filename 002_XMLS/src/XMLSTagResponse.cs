@@ -87,7 +87,7 @@ namespace XMLS
             }
 
             XMLSRun result = func_shell.ParseXml(func.Node);
-            if (func.Type == XMLSFuncType.Sub && func_shell.VarTable.TryGetValue(func.Name, out obj))
+            if (func.Type == XMLSFuncType.Function && func_shell.VarTable.TryGetValue(func.Name, out obj))
             {
                 shell.VarTable[varName] = obj;
             }

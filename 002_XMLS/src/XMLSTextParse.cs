@@ -1373,7 +1373,7 @@ namespace XMLS
                                             {
                                                 if (shell.GetVarString(strParam.Substring(4), out outText))
                                                 {
-                                                    Buffer.Append(HttpContext.Current.Server.UrlDecode(outText));
+                                                    Buffer.Append(HttpContext.Current.Server.UrlEncode(outText));
                                                 }
                                             }
                                             else if (strParam.StartsWith("SQL:"))

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" EnableSessionState="True" %>
+<% new XMLS.XMLSEngine(XMLS.XMLSGlobal.StartShell).Write(); %>
