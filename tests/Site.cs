@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
@@ -36,18 +36,22 @@ namespace XMLS.Tests
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static StringWriter Request(string query, string form = null)
+        public static StringWriter Request(string query, string form = null, string cookie = null)
         {
             StringWriter writer = new StringWriter();
-            HttpRequest request = new HttpRequest("Default.aspx", "http://localhost/Default.aspx", query ?? "");
+            HttpRequest request = new HttpRequest("Default.aspx", "http://localhost/Default.aspx" + (string.IsNullOrEmpty(query) ? "" : "?" + query), query ?? "");
             if (form != null)
             {
-                request.Form.GetType().GetMethod("MakeReadWrite", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(request.Form, null);
+                PropertyInfo readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                readOnly.SetValue(request.Form, false);
                 foreach (string pair in form.Split('&'))
                 {
-                    string[] kv = pair.Split('=');
-                    request.Form[kv[0]] = kv[1];
+                    request.Form[pair.Split('=')[0]] = pair.Split('=')[1];
                 }
+            }
+            if (cookie != null)
+            {
+                request.Cookies.Add(new HttpCookie(cookie.Split('=')[0], cookie.Split('=')[1]));
             }
             HttpContext.Current = new HttpContext(request, new HttpResponse(writer));
             SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("s", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
@@ -78,14 +82,19 @@ namespace XMLS.Tests
             return new XMLSEngine(Shell);
         }
 
-        /// <summary>Runs the main of a script page and returns its shell, to read variables.</summary>
-        public static XMLSShell Run(string file, string query = null, string form = null)
+        /// <summary>Runs a function (main by default) of a script page and returns its shell.</summary>
+        public static XMLSShell Run(string file, string query = null, string form = null, string function = "main", string cookie = null, string shell = Shell)
         {
-            Request(query, form);
-            XMLSShell shell = new XMLSShell(new XMLSEngine(), Shell);
-            shell.LoadXml(file);
-            shell.ParseXml();
-            return shell;
+            Request(query, form, cookie);
+            XMLSShell run = new XMLSShell(new XMLSEngine(), shell);
+            run.LoadXml(file);
+            run.ParseXml(run.Instance.Function[function].Node);
+            return run;
+        }
+
+        public static string Output(this XMLSShell shell)
+        {
+            return shell.Instance.OutBuffer.ToString();
         }
 
         public static string PathOf(string file)

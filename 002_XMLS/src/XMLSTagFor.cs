@@ -26,21 +26,21 @@ namespace XMLS
 			string step=((XmlElement)node).GetAttribute("step");
 
 			int compareInt;
-			if(!shell.GetVarInteger(compare,out compareInt))
+			if(!shell.GetValueInteger(compare,out compareInt))
 			{
 				shell.ThrowError(node,compare,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 
 			int stepInt;
-			if(!shell.GetVarInteger(step,out stepInt))
+			if(!shell.GetValueInteger(step,out stepInt))
 			{
 				shell.ThrowError(node,step,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 
 			int valueInt;
-			if(!shell.GetVarInteger(value,out valueInt))
+			if(!shell.GetValueInteger(value,out valueInt))
 			{
 				shell.ThrowError(node,value,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
