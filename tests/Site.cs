@@ -71,15 +71,10 @@ namespace XMLS.Tests
         }
 
         /// <summary>Runs a page as Default.aspx does for ?xmls=file and returns its output.</summary>
-        public static string Page(string file, string query = null)
-        {
-            return Engine(file, query).OutBuffer.ToString();
-        }
-
-        public static XMLSEngine Engine(string file, string query = null)
+        public static string Page(string file, string query = null, string shell = Shell)
         {
             Request((file == null ? "" : "xmls=" + file) + (query == null ? "" : "&" + query));
-            return new XMLSEngine(Shell);
+            return new XMLSEngine(shell).OutBuffer.ToString();
         }
 
         /// <summary>Runs a function (main by default) of a script page and returns its shell.</summary>
