@@ -120,7 +120,7 @@ namespace XMLS
 					case VerifyType.Date:
 						if (DbProvider.DbType == XMLSDbType.OleDb)
 							return OleDbDateSqlValue(value);
-						return value.Replace("'","''");
+						return "'"+value.Replace("'","''")+"'";
 					case VerifyType.Var:
 						return value;
 				}
