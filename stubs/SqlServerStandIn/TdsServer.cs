@@ -127,9 +127,6 @@ namespace SqlServerStandIn
                             r.BaseStream.Position = r.ReadInt32();
                             RunTransaction(conn, r.ReadUInt16(), ref transaction, w);
                             break;
-                        case 6:
-                            WriteDone(w, 0xFD, 0x20, 0, 0);
-                            break;
                         default:
                             return;
                     }
@@ -541,39 +538,16 @@ namespace SqlServerStandIn
             byte type = r.ReadByte();
             switch (type)
             {
-                case 0x30: return (long)r.ReadByte();
-                case 0x32: return (long)r.ReadByte();
-                case 0x34: return (long)r.ReadInt16();
-                case 0x38: return (long)r.ReadInt32();
-                case 0x7F: return r.ReadInt64();
-                case 0x3B: return (double)r.ReadSingle();
-                case 0x3E: return r.ReadDouble();
-                case 0x3D: return ToDateTime(r.ReadBytes(8));
                 case 0x26:
                 case 0x68:
                 case 0x6D:
                 case 0x6F:
-                case 0x6A:
-                case 0x6C:
                     {
                         r.ReadByte();
-                        int scale = 0;
-                        if (type == 0x6A || type == 0x6C)
-                        {
-                            r.ReadByte();
-                            scale = r.ReadByte();
-                        }
                         byte[] data = r.ReadBytes(r.ReadByte());
                         if (data.Length == 0) return DBNull.Value;
                         if (type == 0x6F) return ToDateTime(data);
                         if (type == 0x6D) return data.Length == 4 ? BitConverter.ToSingle(data, 0) : BitConverter.ToDouble(data, 0);
-                        if (type == 0x6A || type == 0x6C)
-                        {
-                            byte[] digits = new byte[16];
-                            Array.Copy(data, 1, digits, 0, data.Length - 1);
-                            decimal d = new decimal(BitConverter.ToInt32(digits, 0), BitConverter.ToInt32(digits, 4), BitConverter.ToInt32(digits, 8), data[0] == 0, (byte)scale);
-                            return (double)d;
-                        }
                         byte[] whole = new byte[8];
                         Array.Copy(data, whole, data.Length);
                         long n = BitConverter.ToInt64(whole, 0);
