@@ -120,6 +120,7 @@ namespace XMLS.Tests
             Assert.Equal("1/b is 1", shell.VarTable["fmt"]);
             Assert.Equal("b is 1", shell.Instance.OutMap["b"]);
             Assert.Equal(2, ((ArrayList)shell.VarTable["keys"]).Count);
+            Assert.Equal(2, shell.VarTable["mc"]);
             Hashtable loaded = (Hashtable)shell.VarTable["loaded"];
             Assert.Equal("b is 1", loaded["b"]);
             Assert.False(loaded.ContainsKey("gone"));

@@ -41,6 +41,8 @@ namespace XMLS
                     return TagMethodLoad(shell, node);
                 case "save":
                     return TagMethodSave(shell, node);
+                case "count":
+                    return TagMethodCount(shell, node);
                 default:
                     return XMLSRun.Continue;
             }
