@@ -3,6 +3,7 @@ using System.Collections;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using SqlServerStandIn;
 using Xunit;
 
@@ -18,6 +19,7 @@ namespace XMLS.Tests
 
         public DbTests()
         {
+            Site.Request(null);
             lock (typeof(DbTests))
             {
                 if (server == null)
@@ -60,6 +62,33 @@ namespace XMLS.Tests
             DataRow row = ((DataTable)shell.VarTable["t"]).Rows.Cast<DataRow>().Single();
             Assert.Equal("it's", row["name"]);
             Assert.Equal(8L, row["qty"]);
+        }
+
+        [Fact]
+        public void NumRuleValuesMustBeNumbersAndDateQuotesAreDoubled()
+        {
+            XMLSShell shell = Site.Run("db.xmls", function: "unsafe");
+            Assert.Equal(1, shell.VarTable["ins"]);
+            Assert.Contains("Error Code:(4)", shell.Output());
+            Assert.Equal(1L, XMLSDbFactory.GetDb(Site.Shell, "default").ExecuteScalar("select count(*) from box"));
+        }
+
+        [Fact]
+        public void ParseSqlFillsVariablesKeepsQuotedValuesAndRefusesOtherThanNumbersUnquoted()
+        {
+            Site.Request(null);
+            XMLSShell shell = new XMLSShell(new XMLSEngine(), Site.Shell);
+            shell.VarTable["n"] = "3";
+            shell.VarTable["s"] = "it's";
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<root><db/></root>");
+            string sql = "select * from t where a<>5 and b='x y' and c=@n and d=@s and e='it''s ok'";
+            Assert.Equal(XMLSRun.Continue, XMLSTextParse.ParseSql(shell, doc.DocumentElement.FirstChild, ref sql, new XMLSVerify("d(text);e(text)")));
+            Assert.Equal("select * from t where a<>5 and b='x y' and c=3 and d='it''s' and e='it''s ok'", sql);
+            shell.VarTable["n"] = "3 or 1=1";
+            sql = "delete from t where c=@n";
+            Assert.Equal(XMLSRun.Error, XMLSTextParse.ParseSql(shell, doc.DocumentElement.FirstChild, ref sql, null));
+            Assert.Contains("Error Code:(4)", shell.Output());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace XMLS.Tests
@@ -26,8 +27,9 @@ namespace XMLS.Tests
         public void TemplateFillsFieldsRunsFunctionsIncludesFilesAndRewritesLinks()
         {
             Assert.Equal("a b&c|/xmls/test/|/Default.aspx|tpl.html|a b&amp;c|a+b%26c|a<br/>b|hi Ann|included inc.txt|"
-                + "<a href=\"/Default.aspx?xmls=next.html\">n</a><img src=\"/xmls/test/img/a.png\"/><a href=\"raw.html\">r</a><a href=\"/abs\">a</a>",
+                + "<a href=\"/Default.aspx?xmls=next.html\">n</a><img src=\"/xmls/test/img/a.png\"/><a href=\"raw.html\">r</a><a href=\"/abs\">a</a><a href=\"/Default.aspx?xmls=up.html\">u</a>",
                 Site.Page("tpl.xmls"));
+            Assert.Equal("<a href=\"/Default.aspx?xmls=x.html\">x</a><img src=\"/xmls/i.png\"/>", Site.Page("sub/deep.html"));
             Assert.Equal("included inc.txt", Site.Page("inc.txt"));
         }
 
@@ -52,6 +54,23 @@ namespace XMLS.Tests
             Assert.Equal("one", Site.Page("cached.xmls"));
             XMLSGlobal.Restart();
             Assert.Equal("two", Site.Page("cached.xmls"));
+            SetCacheTime(-1);
+            try
+            {
+                File.WriteAllText(Site.PathOf("cached.xmls.config"), string.Format(script, "three"));
+                Assert.Equal("three", Site.Page("cached.xmls"));
+            }
+            finally
+            {
+                SetCacheTime(5);
+            }
+        }
+
+        // Kept apart so that Mono compiles the use of XMLSGlobal only after the request is set.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void SetCacheTime(int seconds)
+        {
+            XMLSGlobal.CacheTime = seconds;
         }
 
         [Fact]
@@ -62,6 +81,7 @@ namespace XMLS.Tests
             Assert.Contains("Error Code:(9)<br/><span style=\"color:blue;font-size:12px;\">Unknown tag.</span>", page);
             Assert.EndsWith("</body></html>", page);
             Assert.Contains("Error Code:(1)<br/><span style=\"color:blue;font-size:12px;\">The variable or value doesn't exist.</span>", Site.Run("errors.xmls", function: "missingVariable").Output());
+            Assert.Contains("Error Code:(1)", Site.Run("errors.xmls", function: "missingSrc").Output());
             Assert.Contains("Unknown tag in the plain shell.", Site.Page("errors.xmls", shell: "plain"));
             Assert.Contains("Error Code:(0)", Site.Page("none.xmls"));
         }

@@ -64,6 +64,7 @@ namespace XMLS.Tests
             Assert.True(Directory.Exists(folder));
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory + "xmls\\test\\x.html", XMLSFile.GetShellFilePath("test", "x.html"));
             Assert.Equal("/xmls/test/x.html", XMLSFile.GetShellWebFilePath("test", "x.html"));
+            Assert.Equal(XMLSFile.GetShellFilePath("test", ""), XMLSFile.GetShellPath("test"));
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory + "data\\a.config", XMLSFile.GetMapPath("data/a.config"));
         }
 

@@ -11,7 +11,7 @@ namespace XMLS.Tests
         [Fact]
         public void IfAndSwitchTakeTheirBranches()
         {
-            Assert.Equal("abcdefghij", Site.Run("flow.xmls").Output());
+            Assert.Equal("abcdefghijk", Site.Run("flow.xmls").Output());
         }
 
         [Fact]
@@ -35,6 +35,14 @@ namespace XMLS.Tests
         public void CallWithTheWrongNumberOfVarsIsError8()
         {
             Assert.Contains("Error Code:(8)", Site.Run("call.xmls", function: "mismatch").Output());
+        }
+
+        [Fact]
+        public void CallOfAFailingFunctionStopsTheCaller()
+        {
+            XMLSShell shell = Site.Run("call.xmls", function: "failing");
+            Assert.Contains("Error Code:(1)", shell.Output());
+            Assert.False(shell.VarTable.ContainsKey("after"));
         }
 
         [Fact]

@@ -79,7 +79,9 @@ namespace XMLS.Tests
             Assert.Equal("Age is not a number.", Site.Run("verify.xmls", function: "rules").Output());
             string passed = Site.Run("verify.xmls", function: "passes").Output();
             Assert.DoesNotContain("number", passed);
+            Assert.DoesNotContain("is not a date", passed);
             Assert.Contains("Error Code:(1)", passed);
+            Assert.Contains("Error Code:(3)", Site.Run("verify.xmls", function: "noRules").Output());
         }
 
         [Fact]
@@ -93,11 +95,13 @@ namespace XMLS.Tests
             Assert.Equal("<input type=\"button\" value=\"B\"/>", shell.VarTable["button"]);
             Assert.Equal("<input type=\"radio\" name=\"r\" value=\"1\" checked=\"checked\"/>", shell.VarTable["radio"]);
             Assert.Equal("<input type=\"checkbox\" name=\"c\" value=\"1\"/>", shell.VarTable["check"]);
-            Assert.Equal("<select name=\"s\"><option value=\"0\">none</option><option value=\"Ann\">30</option><option value=\"Bob\" selected=\"selected\">25</option><option value=\"Cy\">41</option><option value=\"1\">One</option><option value=\"Cy\">Cy</option><option value=\"Bob\" selected=\"selected\">Bob</option></select>", shell.VarTable["select"]);
+            Assert.Equal("<select name=\"s\" class=\"c\" ><option value=\"0\">none</option><option value=\"Ann\">30</option><option value=\"Bob\" selected=\"selected\">25</option><option value=\"Cy\">41</option><option value=\"1\">One</option><option value=\"Cy\">Cy</option><option value=\"Bob\" selected=\"selected\">Bob</option></select>", shell.VarTable["select"]);
             Assert.Equal("<p><input type=\"text\" name=\"n\"/> Name</p>", shell.VarTable["formatted"]);
             Assert.Equal("<form><input type=\"hidden\" name=\"id\" value=\"7\"/><input type=\"checkbox\" name=\"ok\" value=\"y\"/>", shell.VarTable["form"]);
             Assert.Contains("href=", (string)shell.VarTable["link"]);
-            Assert.Contains("img", (string)shell.VarTable["image"]);
+            Assert.Equal("<input type=\"image\" style=\"s\" name=\"img\" value=\"Go\" src=\"i.png\"/>", shell.VarTable["image"]);
+            Assert.Equal("<a href=\"a&quot;b\">Link</a>", shell.VarTable["quoted"]);
+            Assert.Equal("<a href=\"https://x.org/p\"/>", Site.Run("sub/index.xmls", function: "secure").VarTable["secure"]);
             Assert.Contains("x &lt; y", (string)shell.VarTable["area"]);
         }
 
@@ -127,6 +131,9 @@ namespace XMLS.Tests
         {
             Assert.Contains("Error Code:(3)", Site.Run("utility.xmls", function: "wrongType").Output());
             Assert.Contains("Error Code:(2)", Site.Run("utility.xmls", function: "missingFile").Output());
+            XMLSShell shortKey = Site.Run("utility.xmls", function: "shortKey");
+            Assert.Contains("Error Code:(4)", shortKey.Output());
+            Assert.False(shortKey.VarTable.ContainsKey("hidden"));
         }
     }
 }

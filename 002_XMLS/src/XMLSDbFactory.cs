@@ -205,10 +205,17 @@ namespace XMLS
             if (connectionList == null)
             {
                 connectionList = GetConnectionFromFile(directoryName);
-                HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                // A negative CacheTime caches nothing.
+                if (XMLSGlobal.CacheTime >= 0)
+                {
+                    HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                }
             }
             // A name missing from the list throws KeyNotFoundException instead of returning null.
-            return (XMLSDbProvider)connectionList[connectionName];
+            lock (connectionList)
+            {
+                return (XMLSDbProvider)connectionList[connectionName];
+            }
         }
 
         /// <summary>
@@ -220,9 +227,12 @@ namespace XMLS
             Dictionary<string, XMLSDbProvider> connectionList = (Dictionary<string, XMLSDbProvider>)HttpContext.Current.Cache[key];
             if (connectionList != null)
             {
-                // The cached dictionary is changed in place and shared by all requests, without
-                // locking.
-                connectionList[cs.ConnectionName] = cs;
+                // The cached dictionary is changed in place and shared by all requests, so every
+                // use of it locks it.
+                lock (connectionList)
+                {
+                    connectionList[cs.ConnectionName] = cs;
+                }
             }
             else
             {
@@ -230,7 +240,10 @@ namespace XMLS
                 // When the cache is cold, a name already in the file makes Add throw, unlike the
                 // cached branch which overwrites.
                 connectionList.Add(cs.ConnectionName, cs);
-                HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                if (XMLSGlobal.CacheTime >= 0)
+                {
+                    HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                }
             }
         }
 
@@ -244,13 +257,19 @@ namespace XMLS
             if ( connectionList != null )
             {
                 // Add throws if the name already exists, whether the list came from cache or file.
-                connectionList.Add( cs.ConnectionName, cs );
+                lock ( connectionList )
+                {
+                    connectionList.Add( cs.ConnectionName, cs );
+                }
             }
             else
             {
                 connectionList = GetConnectionFromFile(directoryName);
                 connectionList.Add(cs.ConnectionName, cs);
-                HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                if (XMLSGlobal.CacheTime >= 0)
+                {
+                    HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                }
             }
         }
 
@@ -263,7 +282,10 @@ namespace XMLS
             Dictionary<string, XMLSDbProvider> connectionList = (Dictionary<string, XMLSDbProvider>)HttpContext.Current.Cache[key];
             if ( connectionList != null )
             {
-                connectionList.Remove( connectionName );
+                lock ( connectionList )
+                {
+                    connectionList.Remove( connectionName );
+                }
             }
             else
             {
@@ -271,7 +293,10 @@ namespace XMLS
                 // Removal is only in memory; once the cache expires the entry returns from the
                 // file.
                 connectionList.Remove(connectionName);
-                HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                if (XMLSGlobal.CacheTime >= 0)
+                {
+                    HttpContext.Current.Cache.Insert(key, connectionList, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                }
             }
         }
 

@@ -13,7 +13,7 @@ namespace XMLS
 
         public static string GetShellPath(string shellDirectory)
         {
-            return AppDomain.CurrentDomain.BaseDirectory + XMLSGlobal.Directory + shellDirectory + "\\";
+            return AppDomain.CurrentDomain.BaseDirectory + XMLSGlobal.Directory + "\\" + shellDirectory + "\\";
         }
 
         public static string GetShellWebPath(string shellDirectory)

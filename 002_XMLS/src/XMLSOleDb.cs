@@ -167,8 +167,6 @@ namespace XMLS
             objCmd.CommandText = strSql;
             try
             {
-                // DataMap never calls Close, so the connection stays open after the reader is
-                // closed until a later call or Dispose closes it.
                 dr = objCmd.ExecuteReader();
                 if (dr.Read())
                 {
@@ -190,6 +188,7 @@ namespace XMLS
                 {
                     dr.Close();
                 }
+                Close();
             }
             // Null means no row was read; a row with zero columns would also return null.
             if (_ht.Count > 0)
@@ -370,9 +369,9 @@ namespace XMLS
 					cmd.Parameters.Add(parameter);
 				}
 			}
-			// The return-value parameter is added last, after the caller's parameters, which must
-			// already be in procedure order because OleDb binds by position.
-			cmd.Parameters.Add(new OleDbParameter("ReturnValue", OleDbType.Integer, 4, ParameterDirection.ReturnValue, false, 0, 0, string.Empty, DataRowVersion.Default, null));
+			// OleDb binds by position, so the return-value parameter goes first and the caller's
+			// parameters must already be in procedure order.
+			cmd.Parameters.Insert(0, new OleDbParameter("ReturnValue", OleDbType.Integer, 4, ParameterDirection.ReturnValue, false, 0, 0, string.Empty, DataRowVersion.Default, null));
 			return cmd;
 		}
 
@@ -384,10 +383,11 @@ namespace XMLS
 		/// <returns> 傳回 訂義的 ReturnValue int值 </returns>
 		public int ExecuteProcedure(string procName, OleDbParameter[] prams) {
 			OleDbCommand cmd = CreateCommand(procName, prams);
-			cmd.ExecuteNonQuery();
-			// Close runs only when ExecuteNonQuery succeeds; on failure the connection stays open
-			// until Close or Dispose.
-			Close();
+			try {
+				cmd.ExecuteNonQuery();
+			} finally {
+				Close();
+			}
 			// The cast assumes the procedure returned an integer; a DBNull return value throws
 			// InvalidCastException.
 			return (int)cmd.Parameters["ReturnValue"].Value;
@@ -408,9 +408,12 @@ namespace XMLS
 	                cmd.Parameters.Add(sqlPrams.ToOleDbParameter(dv));
 				}
 			}
-			cmd.Parameters.Add(new OleDbParameter("ReturnValue", OleDbType.Integer, 4, ParameterDirection.ReturnValue, false, 0, 0, string.Empty, DataRowVersion.Default, null));
-			cmd.ExecuteNonQuery();
-			Close();
+			cmd.Parameters.Insert(0, new OleDbParameter("ReturnValue", OleDbType.Integer, 4, ParameterDirection.ReturnValue, false, 0, 0, string.Empty, DataRowVersion.Default, null));
+			try {
+				cmd.ExecuteNonQuery();
+			} finally {
+				Close();
+			}
 			return (int)cmd.Parameters["ReturnValue"].Value;
 		}
 

@@ -27,7 +27,8 @@ namespace XMLS
             }
             catch
             {
-                return encryptString;
+                // A key that gives no 8-byte DES key fails with null, never with the plain text.
+                return null;
             }
         }
 
@@ -47,7 +48,7 @@ namespace XMLS
             }
             catch
             {
-                return decryptString;
+                return null;
             }
         }
     }

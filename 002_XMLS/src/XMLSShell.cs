@@ -54,8 +54,8 @@ namespace XMLS
 
         /// <summary>
         /// Reuses a cached XmlDocument keyed by file name, with a sliding expiration of CacheTime
-        /// seconds. When CacheTime is zero or less, the cache is not read and the file is loaded
-        /// again on every call.
+        /// seconds. When CacheTime is zero or less, the cache is neither read nor written and the
+        /// file is loaded again on every call.
         /// </summary>
         public void LoadXmlFile(string filename)
         {
@@ -80,7 +80,10 @@ namespace XMLS
                     ThrowError(null, ex.Message, 0);
                     return;
                 }
-                HttpContext.Current.Cache.Insert(filename, xmlDoc, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                if (XMLSGlobal.CacheTime > 0)
+                {
+                    HttpContext.Current.Cache.Insert(filename, xmlDoc, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                }
             }
 
             XMLSFunc func;
@@ -138,7 +141,10 @@ namespace XMLS
                     ThrowError(null, ex.Message, 0);
                     return;
                 }
-                HttpContext.Current.Cache.Insert(filename, xmlDoc, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                if (XMLSGlobal.CacheTime > 0)
+                {
+                    HttpContext.Current.Cache.Insert(filename, xmlDoc, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(XMLSGlobal.CacheTime));
+                }
             }
 
             XMLSFunc func;
@@ -267,6 +273,14 @@ namespace XMLS
                             return XMLSRun.Break;
                         case "end":
                             return XMLSRun.End;
+                        // An if tag runs its else child itself, also when its own children are the
+                        // true branch.
+                        case "else":
+                            if (node.Name != "if")
+                            {
+                                return Error(child, child.Name, 9);
+                            }
+                            break;
                         default:
                             value = new Object[2];
                             value[0] = this;
@@ -513,7 +527,11 @@ namespace XMLS
                     if (VarTable.TryGetValue(name, out temp))
                     {
                         s = Convert.ToString(temp);
-                    }                    
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             else
@@ -805,7 +823,7 @@ namespace XMLS
             }
             else
             {
-                if (src.StartsWith("/") || src.StartsWith("http://") || src.StartsWith("ftp://"))
+                if (src.StartsWith("/") || src.StartsWith("http://") || src.StartsWith("https://") || src.StartsWith("ftp://"))
                 {
                     return src;
                 }

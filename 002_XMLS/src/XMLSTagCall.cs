@@ -77,7 +77,7 @@ namespace XMLS
 				&& subShell.VarTable.TryGetValue(func.Name,out varValue))
 				shell.VarTable[varName] = varValue;
 
-			if (run != XMLSRun.End)
+			if (run != XMLSRun.End && run != XMLSRun.Error)
 				return XMLSRun.Continue;
 			else 
 				return run;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using System.Collections;
+using System.Globalization;
  
 namespace XMLS
 {
@@ -394,6 +395,10 @@ namespace XMLS
 								sbValue.AppendFormat("'{0}',",Convert.ToString(item.Value).Replace("'","''"));
 							break;
 							case VerifyType.Num:
+								if(!IsNumber(item.Value))
+								{
+									return shell.Error(node,item.Key + ":" + item.Value,4);
+								}
 								sbValue.AppendFormat("{0},",item.Value);
 							break;
 							case VerifyType.Date:
@@ -403,7 +408,7 @@ namespace XMLS
 								}
 								else
 								{
-									sbValue.AppendFormat("'{0}',",item.Value);
+									sbValue.AppendFormat("'{0}',",Convert.ToString(item.Value).Replace("'","''"));
 								}
 							break;
 							case VerifyType.Var:
@@ -523,6 +528,10 @@ namespace XMLS
 									sbSql.AppendFormat("[{0}]='{1}',",item.Key,Convert.ToString(item.Value).Replace("'","''"));
 								break;
 								case VerifyType.Num:
+									if(!IsNumber(item.Value))
+									{
+										return shell.Error(node,item.Key + ":" + item.Value,4);
+									}
 									sbSql.AppendFormat("[{0}]={1},",item.Key,item.Value);
 								break;
 								case VerifyType.Date:
@@ -561,6 +570,10 @@ namespace XMLS
 								sbSql.AppendFormat(" where [{0}]='{1}'" ,key,data[key].ToString().Replace("'","''"));
 							break;
 							case VerifyType.Num:
+								if(!IsNumber(data[key]))
+								{
+									return shell.Error(node,key + ":" + data[key],4);
+								}
 								sbSql.AppendFormat(" where [{0}]={1}" ,key,data[key].ToString().Replace("'","''"));
 							break;
 							case VerifyType.Date:
@@ -574,7 +587,7 @@ namespace XMLS
 								}
 							break;
 							case VerifyType.Var:
-								sbSql.AppendFormat(" where [{0}]='{1}'" ,key,data[key].ToString().Replace("'","''"));
+								sbSql.AppendFormat(" where [{0}]={1}" ,key,data[key]);
 							break;
 						}
 					}
@@ -673,6 +686,10 @@ namespace XMLS
 								sbSql.AppendFormat("'{0}',",values[i].Replace("'","''"));
 							break;
 							case VerifyType.Num:case VerifyType.Var:
+								if(vf.Type==VerifyType.Num && !IsNumber(values[i]))
+								{
+									return shell.Error(node,key + ":" + values[i],4);
+								}
 								sbSql.AppendFormat("{0},",values[i]);
 							break;
 							case VerifyType.Date:
@@ -901,6 +918,15 @@ namespace XMLS
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataMap(String.Format("select {0} from {1} where {2}",columns,table,where));
 			return XMLSRun.Continue;
+		}
+
+		///<summary>
+		///A value for a num rule goes into the SQL as it is, so it must read as a number
+		///</summary>
+		internal static bool IsNumber(object value)
+		{
+			decimal d;
+			return decimal.TryParse(Convert.ToString(value),NumberStyles.Float,CultureInfo.InvariantCulture,out d);
 		}
 	}//class
 }//namespace

@@ -324,9 +324,9 @@ namespace XMLS
                             return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
                         }
 
-                        // URL attributes are mapped through GetWebPath and, unlike the others, are
-                        // not HTML-encoded here.
-                        varValue.Append(" "+attribute.Name+"=\""+shell.GetWebPath(theName)+"\"");
+                        // URL attributes are mapped through GetWebPath, then HTML-encoded like the
+                        // others.
+                        varValue.Append(" "+attribute.Name+"=\""+HttpUtility.HtmlEncode(shell.GetWebPath(theName))+"\"");
 
                         break;
 
@@ -515,21 +515,20 @@ namespace XMLS
                     case "method":
                         break;
                         
-                    // The default branch writes into theValue, so an unrecognised attribute
-                    // appearing after "value" overwrites the value that gets emitted.
                     default:
-                        if (!shell.GetValueString(attribute.Value, out theValue))
+                        string other;
+                        if (!shell.GetValueString(attribute.Value, out other))
                         {
                             return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
                         }
 
                         if (textParse != null && textParse.Contains(attribute.Name))
                         {
-                            varMap[attribute.Name] = theValue;
+                            varMap[attribute.Name] = other;
                         }
                         else
                         {
-                            varValue.Append(attribute.Name + "=\"" + HttpUtility.HtmlEncode(theValue) + "\" ");
+                            varValue.Append(attribute.Name + "=\"" + HttpUtility.HtmlEncode(other) + "\" ");
                         }
                         break;
                 }
@@ -542,7 +541,7 @@ namespace XMLS
 
             // The "url" attribute becomes src through GetWebPath. If it is absent, the empty
             // string is passed.
-            varValue.Append("value=\"" + HttpUtility.HtmlEncode(theValue) + "\" src=\"" + shell.GetWebPath(theUrl) + "\"/>");
+            varValue.Append("value=\"" + HttpUtility.HtmlEncode(theValue) + "\" src=\"" + HttpUtility.HtmlEncode(shell.GetWebPath(theUrl)) + "\"/>");
 
             if (textParse != null)
             {
@@ -987,7 +986,7 @@ namespace XMLS
                         {
                             return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
                         }
-                        varValue.Append("name=\"" + HttpUtility.HtmlEncode(theName) + "\"");
+                        varValue.Append("name=\"" + HttpUtility.HtmlEncode(theName) + "\" ");
                         break;
 
                     case "value":
@@ -1023,9 +1022,8 @@ namespace XMLS
 
             varValue.Append(">");
 
-            // Every child is cast to XmlElement, so a text or comment child inside the select node
-            // throws InvalidCastException.
-            foreach (XmlNode childNode in node.ChildNodes)
+            // Only element children are options; text and comments inside the select are skipped.
+            foreach (XmlNode childNode in node.SelectNodes("*"))
             {
                 switch (((XmlElement)childNode).GetAttribute("method"))
                 {

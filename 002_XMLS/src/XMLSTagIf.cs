@@ -129,8 +129,8 @@ namespace XMLS
             XMLSRun error = XMLSRun.Continue;
             if (bRes)
             {
-                // When there is no then child, the tag's own children run as the true branch, and
-                // any else child inside them is parsed as well.
+                // When there is no then child, the tag's own children run as the true branch; the
+                // shell passes over an else child among them.
                 XmlNode child = node.SelectSingleNode("then");
                 if (child != null)
                 {

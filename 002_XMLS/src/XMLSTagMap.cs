@@ -116,24 +116,30 @@ namespace XMLS
 				// Writes the file read by load: a map root with one item element per entry. An
 				// existing file is overwritten.
 				XmlTextWriter w = new XmlTextWriter(src + ".config",null);
-				w.Formatting = Formatting.Indented;
-				w.Indentation = 4;
-				w.WriteStartDocument();
-				w.WriteStartElement("map");
-				// Hashtable order is not defined, so item order in the file can vary between
-				// saves.
-				foreach (DictionaryEntry en  in map)
-                {
-					w.WriteStartElement("item");
-					w.WriteAttributeString("name", en.Key.ToString());
-					// Values are written through ToString(), so non-string values come back from
-					// load as strings; a null value throws here.
-					w.WriteString(en.Value.ToString());
+				try
+				{
+					w.Formatting = Formatting.Indented;
+					w.Indentation = 4;
+					w.WriteStartDocument();
+					w.WriteStartElement("map");
+					// Hashtable order is not defined, so item order in the file can vary between
+					// saves.
+					foreach (DictionaryEntry en  in map)
+					{
+						w.WriteStartElement("item");
+						w.WriteAttributeString("name", en.Key.ToString());
+						// Values are written as strings, so non-string values come back from load
+						// as strings, and a null value as an empty one.
+						w.WriteString(Convert.ToString(en.Value));
+						w.WriteEndElement();
+					}
 					w.WriteEndElement();
-                }
-				w.WriteEndElement();
-				w.Flush();
-				w.Close();
+					w.Flush();
+				}
+				finally
+				{
+					w.Close();
+				}
 			}
 			else
 			{
@@ -155,7 +161,7 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, key, 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
 				return XMLSRun.Error;
 			}
 			object obj;
@@ -184,7 +190,7 @@ namespace XMLS
 			string value = ((XmlElement)(node)).GetAttribute("value");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, "key:" + key, 1);
+				shell.ThrowError(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), 1);
 				return XMLSRun.Error;
 			}
 			object obj;
@@ -230,7 +236,7 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, key, 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
 				return XMLSRun.Error;
 			}
 			object obj;
@@ -258,7 +264,7 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, key, 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
 				return XMLSRun.Error;
 			}
 			object obj;
@@ -280,7 +286,7 @@ namespace XMLS
 		}
 
 		/// <summary>
-		/// The method switch does not route to this handler.
+		/// Stores the number of entries in the map.
 		/// </summary>
 		public static XMLSRun TagMethodCount(XMLSShell shell, XmlNode node)
 		{
@@ -288,7 +294,7 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, key,1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"),1);
 				return XMLSRun.Error;
 			}
 			object tab;
@@ -343,7 +349,7 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, key, 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
 				return XMLSRun.Error;
 			}
 			object tab;

@@ -96,9 +96,8 @@ namespace XMLS
         {
             string max = ( (XmlElement)node ).GetAttribute( "max" );
 
-            // A new Random per call is seeded from the clock, so tags run within the same tick can
-            // produce the same number.
-            Random gen = new Random();
+            // Seeded from a new Guid, not the clock, so tags run within the same tick still differ.
+            Random gen = new Random( Guid.NewGuid().GetHashCode() );
 
             if ( max != string.Empty )
             {

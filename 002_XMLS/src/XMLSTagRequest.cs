@@ -137,6 +137,10 @@ namespace XMLS
                 return XMLSRun.Error;
             }
             HttpPostedFile postedFile = HttpContext.Current.Request.Files[key];
+            if (postedFile == null)
+            {
+                return shell.Error(node, "key:" + key, 1);
+            }
             if (doStr == "getExtension")
             {
                 shell.VarTable[((XmlElement)node).GetAttribute("name")] = System.IO.Path.GetExtension(postedFile.FileName).ToLower();

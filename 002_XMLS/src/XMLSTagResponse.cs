@@ -91,9 +91,9 @@ namespace XMLS
             {
                 shell.VarTable[varName] = obj;
             }
-            if (result == XMLSRun.End)
+            if (result == XMLSRun.End || result == XMLSRun.Error)
             {
-                return XMLSRun.End;
+                return result;
             }
             return XMLSRun.Continue;
         }

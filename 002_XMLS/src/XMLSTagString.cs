@@ -121,9 +121,7 @@ namespace XMLS
 				}
 				else
 				{
-					// The error reports the ref name although the failing lookup was the format
-					// variable.
-					return shell.Error(node,refVar,XError.VAR_FORMAT);
+					return shell.Error(node,formatVar,XError.VAR_FORMAT);
 				}
 			}
 			else

@@ -20,12 +20,11 @@ namespace XMLS
                 shell.ThrowError( node, value, 1 );
                 return XMLSRun.Error;
             }
-            // The descendant axis also matches cases nested in deeper switches, taking the first
-            // in document order; the value is quoted so quotes in it cannot break the XPath.
-            XmlNode target = node.SelectSingleNode( string.Format( "descendant::case[@value={0}]", ToXPathLiteral( value2 ) ) );
+            // Only direct case children count, so cases of a nested switch are not matched; the
+            // value is quoted so quotes in it cannot break the XPath.
+            XmlNode target = node.SelectSingleNode( string.Format( "case[@value={0}]", ToXPathLiteral( value2 ) ) );
             if ( target == null )
             {
-                // Only a direct default child is considered, unlike case lookup.
                 target = node.SelectSingleNode( "default" );
             }
             if ( target != null )

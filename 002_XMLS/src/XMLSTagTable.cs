@@ -194,7 +194,7 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, format, 3);
 				return XMLSRun.Error;
 			}
 

@@ -34,7 +34,12 @@ namespace XMLS
 			{
 				return XMLSRun.Error;
 			}
-			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = XMLSSecurity.EncryptDES(value, key);
+			string result = XMLSSecurity.EncryptDES(value, key);
+			if (result == null)
+			{
+				return shell.Error(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), 4);
+			}
+			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = result;
 			return XMLSRun.Continue;
 		}
 
@@ -45,7 +50,12 @@ namespace XMLS
 			{
 				return XMLSRun.Error;
 			}
-			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = XMLSSecurity.DecryptDES(value, key);
+			string result = XMLSSecurity.DecryptDES(value, key);
+			if (result == null)
+			{
+				return shell.Error(node, "value:" + ((XmlElement)(node)).GetAttribute("value"), 4);
+			}
+			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = result;
 			return XMLSRun.Continue;
 		}
 

@@ -81,12 +81,12 @@ namespace XMLS
 			string pattern = ((XmlElement)node).GetAttribute("pattern");
 			if (!shell.GetVarString(data, out data))
 			{
-				shell.ThrowError(node, "data:" + data, 1);
+				shell.ThrowError(node, "data:" + ((XmlElement)node).GetAttribute("data"), 1);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetValueString(pattern, out pattern))
 			{
-				shell.ThrowError(node, "pattern:" + pattern, 1);
+				shell.ThrowError(node, "pattern:" + ((XmlElement)node).GetAttribute("pattern"), 1);
 				return XMLSRun.Error;
 			}
 			// Regex.IsMatch is not anchored, so the pattern has to contain ^ and $ to require a
@@ -248,7 +248,10 @@ namespace XMLS
 					return XMLSRun.Error;
 				}
 			}
-			XMLSVerify verifyXml = (XMLSVerify)obj1;
+			XMLSVerify verifyXml = obj1 as XMLSVerify;
+			if (verifyXml == null) {
+				return shell.Error(node, "verify:" + verify, 3);
+			}
 
 			// Stops at the first field that fails. Fields with no rule in verifyXml are skipped.
 			foreach (DictionaryEntry fieldItem in table) {
@@ -256,7 +259,15 @@ namespace XMLS
 				if (vf != null) {
 					// 为空的验证
 					if ((!vf.Empty) && ((fieldItem.Value == null) || (fieldItem.Value.ToString() == string.Empty))) {
+						if (node.HasChildNodes) {
+							shell.VarTable[var] = fieldItem.Key;
+							return shell.ParseXml(node);
+						}
 						return ThrowVerifyString(shell, node, "empty", vf.Name);
+					}
+					// An empty value that the rule allows needs no type check.
+					if ((fieldItem.Value == null) || (fieldItem.Value.ToString() == string.Empty)) {
+						continue;
 					}
 					// 三种类型的验证
 					switch (vf.Type) {

@@ -615,7 +615,7 @@ namespace XMLS
                         {
                             if (p[iFieldLeft] == ' ')
                             {
-                                preField = sql.Substring(iFieldLeft, sqlIndex - iFieldLeft);
+                                preField = sql.Substring(iFieldLeft + 1, sqlIndex - iFieldLeft - 1);
                                 break;
                             }
                         }
@@ -625,23 +625,25 @@ namespace XMLS
                             preField = sql.Substring(iFieldLeft, sqlIndex - iFieldLeft);
                         }
 
-                        if (*(pSql + sqlIndex + 1) == '>')
+                        if (*(pSql + sqlIndex + 1) == '>' || *(pSql + sqlIndex + 1) == '=')
                         {
                             sqlIndex += 1;
-                            buffer.Append(sql.Substring(iStayLeft, sqlIndex - iStayLeft + 2));
+                            buffer.Append(sql.Substring(iStayLeft, sqlIndex - iStayLeft + 1));
                         }
                         else
                         {
                             buffer.Append(sql.Substring(iStayLeft, sqlIndex - iStayLeft + 1));
                         }
 
-                        iStayRight = sqlIndex;
+                        iStayRight = sqlIndex + 1;
 
+                        // A quoted value is taken whole, spaces and doubled quotes included,
+                        // without its quotes.
                         if (p[iStayRight] == '\'')
                         {
                             bFieldValid = true;
 
-                            for (; iStayRight < iLen; iStayRight++)
+                            for (iStayRight++; iStayRight < iLen; iStayRight++)
                             {
                                 if (p[iStayRight] == '\'')
                                 {
@@ -649,16 +651,17 @@ namespace XMLS
                                     {
                                         if (*(pSql + iStayRight + 1) == '\'')
                                         {
+                                            iStayRight++;
                                             continue;
                                         }
 
-                                        buildTmp = sql.Substring(sqlIndex + 1, iStayRight - sqlIndex);
-                                        iStayLeft = iStayRight + 2;
+                                        buildTmp = sql.Substring(sqlIndex + 2, iStayRight - sqlIndex - 2);
+                                        iStayLeft = iStayRight + 1;
                                         break;
                                     }
                                     else
                                     {
-                                        buildTmp = sql.Substring(sqlIndex + 1, iStayRight - sqlIndex);
+                                        buildTmp = sql.Substring(sqlIndex + 2, iStayRight - sqlIndex - 2);
                                         iStayLeft = iStayRight + 1;
                                         break;
                                     }
@@ -667,6 +670,7 @@ namespace XMLS
                         }
                         else
                         {
+                            bFieldValid = false;
                             while (iStayRight < iLen)
                             {
                                 if (p[iStayRight] == ' ')
@@ -695,6 +699,14 @@ namespace XMLS
                             else
                             {
                                 shell.ThrowError(node, buildTmp, 1);
+                                return XMLSRun.Error;
+                            }
+                            // A variable's value that goes into the SQL without quotes must be a
+                            // number; a var rule declares the value as SQL of its own.
+                            VerifyField vfVar = fields == null ? null : fields.GetVerifyField(preField);
+                            if ((vfVar == null ? !bFieldValid : vfVar.Type == VerifyType.Num) && !XMLSTagDb.IsNumber(buildTmp))
+                            {
+                                shell.ThrowError(node, preField + ":" + buildTmp, 4);
                                 return XMLSRun.Error;
                             }
                         }
@@ -734,15 +746,18 @@ namespace XMLS
                                         }
                                         break;
                                     case VerifyType.Var:
-                                        buffer.AppendFormat(buildTmp);
+                                        buffer.Append(buildTmp);
                                         break;
                                 }
                             }
                             else
                             {
-                                buffer.Append(buildTmp);
+                                buffer.Append(bFieldValid ? "'" + buildTmp + "'" : buildTmp);
                             }
                         }
+
+                        // Goes on after the value, so signs inside it are not read as operators.
+                        sqlIndex = Math.Max(sqlIndex, iStayLeft - 1);
                     }
 
                     sqlIndex++;
@@ -1026,10 +1041,10 @@ namespace XMLS
                                         unHandle += len + n * 3;
                                         if (n > 0)
                                         {
-                                            strParam = curPath.Remove(curPath.Length - 1);
+                                            strParam = curPath;
                                             for (; n > 0; n--)
                                             {
-                                                strParam = strParam.Remove(strParam.LastIndexOf("/") + 1);
+                                                strParam = strParam.Substring(0, strParam.TrimEnd('/').LastIndexOf("/") + 1);
                                             }
 
                                             Buffer.Append(urlAccess + strParam);
@@ -1046,10 +1061,10 @@ namespace XMLS
                                         unHandle += len + n * 3;
                                         if (n > 0)
                                         {
-                                            strParam = urlHref.Remove(urlHref.Length - 1);
+                                            strParam = urlHref;
                                             for (; n > 0; n--)
                                             {
-                                                strParam = strParam.Remove(strParam.LastIndexOf("/") + 1);
+                                                strParam = strParam.Substring(0, strParam.TrimEnd('/').LastIndexOf("/") + 1);
                                             }
 
                                             Buffer.Append(strParam);
