@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using System.Collections;
-using System.Globalization;
  
 namespace XMLS
 {
@@ -395,7 +394,7 @@ namespace XMLS
 								sbValue.AppendFormat("'{0}',",Convert.ToString(item.Value).Replace("'","''"));
 							break;
 							case VerifyType.Num:
-								if(!IsNumber(item.Value))
+								if(!XMLSTagVerify.IsNumeric(Convert.ToString(item.Value)))
 								{
 									return shell.Error(node,item.Key + ":" + item.Value,4);
 								}
@@ -528,7 +527,7 @@ namespace XMLS
 									sbSql.AppendFormat("[{0}]='{1}',",item.Key,Convert.ToString(item.Value).Replace("'","''"));
 								break;
 								case VerifyType.Num:
-									if(!IsNumber(item.Value))
+									if(!XMLSTagVerify.IsNumeric(Convert.ToString(item.Value)))
 									{
 										return shell.Error(node,item.Key + ":" + item.Value,4);
 									}
@@ -570,7 +569,7 @@ namespace XMLS
 								sbSql.AppendFormat(" where [{0}]='{1}'" ,key,data[key].ToString().Replace("'","''"));
 							break;
 							case VerifyType.Num:
-								if(!IsNumber(data[key]))
+								if(!XMLSTagVerify.IsNumeric(Convert.ToString(data[key])))
 								{
 									return shell.Error(node,key + ":" + data[key],4);
 								}
@@ -686,7 +685,7 @@ namespace XMLS
 								sbSql.AppendFormat("'{0}',",values[i].Replace("'","''"));
 							break;
 							case VerifyType.Num:case VerifyType.Var:
-								if(vf.Type==VerifyType.Num && !IsNumber(values[i]))
+								if(vf.Type==VerifyType.Num && !XMLSTagVerify.IsNumeric(values[i]))
 								{
 									return shell.Error(node,key + ":" + values[i],4);
 								}
@@ -918,15 +917,6 @@ namespace XMLS
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataMap(String.Format("select {0} from {1} where {2}",columns,table,where));
 			return XMLSRun.Continue;
-		}
-
-		///<summary>
-		///A value for a num rule goes into the SQL as it is, so it must read as a number
-		///</summary>
-		internal static bool IsNumber(object value)
-		{
-			decimal d;
-			return decimal.TryParse(Convert.ToString(value),NumberStyles.Float,CultureInfo.InvariantCulture,out d);
 		}
 	}//class
 }//namespace

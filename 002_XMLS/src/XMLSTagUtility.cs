@@ -34,13 +34,7 @@ namespace XMLS
 			{
 				return XMLSRun.Error;
 			}
-			string result = XMLSSecurity.EncryptDES(value, key);
-			if (result == null)
-			{
-				return shell.Error(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), 4);
-			}
-			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = result;
-			return XMLSRun.Continue;
+			return SetResult(shell, node, XMLSSecurity.EncryptDES(value, key));
 		}
 
 		public static XMLSRun TagMethodDecrypt(XMLSShell shell, XmlNode node)
@@ -50,10 +44,17 @@ namespace XMLS
 			{
 				return XMLSRun.Error;
 			}
-			string result = XMLSSecurity.DecryptDES(value, key);
+			return SetResult(shell, node, XMLSSecurity.DecryptDES(value, key));
+		}
+
+		/// <summary>
+		/// XMLSSecurity gives null when the key or the data can't be used; that is error 4.
+		/// </summary>
+		private static XMLSRun SetResult(XMLSShell shell, XmlNode node, string result)
+		{
 			if (result == null)
 			{
-				return shell.Error(node, "value:" + ((XmlElement)(node)).GetAttribute("value"), 4);
+				return shell.Error(node, "value:" + ((XmlElement)(node)).GetAttribute("value") + " key:" + ((XmlElement)(node)).GetAttribute("key"), 4);
 			}
 			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = result;
 			return XMLSRun.Continue;

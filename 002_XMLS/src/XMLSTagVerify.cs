@@ -311,7 +311,7 @@ namespace XMLS
 		/// <summary>
 		/// 验证是否为数字
 		/// </summary>
-		private static bool IsNumeric(string str)
+		internal static bool IsNumeric(string str)
 		{
 			// "-5", "12." and "3.14" match. "+5", ".5" and "1e3" do not.
 			Regex objNotNumberPattern = new Regex("^[-]?\\d+[.]?\\d*$");

@@ -628,12 +628,8 @@ namespace XMLS
                         if (*(pSql + sqlIndex + 1) == '>' || *(pSql + sqlIndex + 1) == '=')
                         {
                             sqlIndex += 1;
-                            buffer.Append(sql.Substring(iStayLeft, sqlIndex - iStayLeft + 1));
                         }
-                        else
-                        {
-                            buffer.Append(sql.Substring(iStayLeft, sqlIndex - iStayLeft + 1));
-                        }
+                        buffer.Append(sql.Substring(iStayLeft, sqlIndex - iStayLeft + 1));
 
                         iStayRight = sqlIndex + 1;
 
@@ -647,24 +643,15 @@ namespace XMLS
                             {
                                 if (p[iStayRight] == '\'')
                                 {
-                                    if (iStayRight + 1 < iLen)
+                                    if (iStayRight + 1 < iLen && *(pSql + iStayRight + 1) == '\'')
                                     {
-                                        if (*(pSql + iStayRight + 1) == '\'')
-                                        {
-                                            iStayRight++;
-                                            continue;
-                                        }
+                                        iStayRight++;
+                                        continue;
+                                    }
 
-                                        buildTmp = sql.Substring(sqlIndex + 2, iStayRight - sqlIndex - 2);
-                                        iStayLeft = iStayRight + 1;
-                                        break;
-                                    }
-                                    else
-                                    {
-                                        buildTmp = sql.Substring(sqlIndex + 2, iStayRight - sqlIndex - 2);
-                                        iStayLeft = iStayRight + 1;
-                                        break;
-                                    }
+                                    buildTmp = sql.Substring(sqlIndex + 2, iStayRight - sqlIndex - 2);
+                                    iStayLeft = iStayRight + 1;
+                                    break;
                                 }
                             }
                         }
@@ -704,7 +691,7 @@ namespace XMLS
                             // A variable's value that goes into the SQL without quotes must be a
                             // number; a var rule declares the value as SQL of its own.
                             VerifyField vfVar = fields == null ? null : fields.GetVerifyField(preField);
-                            if ((vfVar == null ? !bFieldValid : vfVar.Type == VerifyType.Num) && !XMLSTagDb.IsNumber(buildTmp))
+                            if ((vfVar == null ? !bFieldValid : vfVar.Type == VerifyType.Num) && !XMLSTagVerify.IsNumeric(buildTmp))
                             {
                                 shell.ThrowError(node, preField + ":" + buildTmp, 4);
                                 return XMLSRun.Error;
