@@ -11,7 +11,7 @@ namespace XMLS.Tests
 {
     /// <summary>
     /// The db tag and XMLSIDb.ExecuteProcedure on SQL Server, through the stand-in started on a
-    /// free loopback port, which the test shell's data/connection.table.config names (job 20).
+    /// free loopback port, which the test shell's data/connection.table.config names.
     /// </summary>
     public class DbTests
     {

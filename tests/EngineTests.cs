@@ -4,7 +4,7 @@ using Xunit;
 
 namespace XMLS.Tests
 {
-    /// <summary>Pages, templates, start and restart, error pages and plug-in tags (jobs 1-5).</summary>
+    /// <summary>Pages, templates, start and restart, error pages and plug-in tags.</summary>
     public class EngineTests
     {
         [Fact]

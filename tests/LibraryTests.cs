@@ -7,7 +7,7 @@ using Xunit;
 
 namespace XMLS.Tests
 {
-    /// <summary>The engine's classes as a library caller uses them (job 22).</summary>
+    /// <summary>The engine's classes as a library caller uses them.</summary>
     public class LibraryTests
     {
         public LibraryTests()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace XMLS.Tests
 {
-    /// <summary>Flow, calls and variables (jobs 6, 7, 8).</summary>
+    /// <summary>Flow, calls, variables, and the request, response, string, map and array tags.</summary>
     public class ScriptTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace XMLS.Tests
 {
-    /// <summary>Table, row, datetime, math, verify, html and utility tags (jobs 14-19, 21).</summary>
+    /// <summary>Table, row, datetime, math, verify, html and utility tags.</summary>
     public class TagTests
     {
         [Fact]
