@@ -9,7 +9,7 @@ SQL_PORT=${SQL_PORT:-14330}
 SQL_DB=${SQL_DB:-$PWD/stubs/SqlServerStandIn/site.db}
 dotnet build XMLS.slnx -nologo -v q
 mkdir -p web/bin
-cp 002_XMLS/bin/Debug/net48/XMLS.dll 001_XMLS/bin/Debug/net48/xmls_pay.dll web/bin/
+cp XMLS/bin/Debug/net48/XMLS.dll xmls_pay/bin/Debug/net48/xmls_pay.dll web/bin/
 sed -i "s/127\.0\.0\.1,[0-9]*/127.0.0.1,$SQL_PORT/" web/xmls/home/data/connection.table.config
 run=$(mktemp -d)
 trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$run"' EXIT
