@@ -60,7 +60,8 @@ namespace XMLS
     }
 
     /// <summary>
-    /// Error codes for ThrowError, the same numbers the tags write as literals.
+    /// Names for the error codes 1, 3 and 4 of ThrowError and Error; the other codes are written as
+    /// numbers.
     /// </summary>
     public class XError
     {

@@ -47,7 +47,7 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// A variable that is not an ArrayList throws inside the try and is reported as error
@@ -58,7 +58,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -70,7 +70,7 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -80,7 +80,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -93,13 +93,13 @@ namespace XMLS
 			object obj, arr;
 			if (!shell.GetVar(refValue, out arr))
 			{
-				shell.ThrowError(node, "ref:" + refValue ,1);
+				shell.ThrowError(node, "ref:" + refValue ,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// The value is resolved after the list is found, so a missing list is reported first.
 			if (!shell.GetValue(value, out obj))
 			{
-				shell.ThrowError(node, "value:" + value ,1);
+				shell.ThrowError(node, "value:" + value ,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -108,7 +108,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue ,3);
+				shell.ThrowError(node, refValue ,XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -123,13 +123,13 @@ namespace XMLS
 			// 1.
 			if (!shell.GetValueInteger(index, out i))
 			{
-				shell.ThrowError(node, "index:" + index, 1);
+				shell.ThrowError(node, "index:" + index, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -138,7 +138,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -151,13 +151,13 @@ namespace XMLS
 			int i;
 			if (!shell.GetValueInteger(index, out i))
 			{
-				shell.ThrowError(node, "index:" + index,1);
+				shell.ThrowError(node, "index:" + index,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue,1);
+				shell.ThrowError(node, "ref:" + refValue,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -167,7 +167,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue,3);
+				shell.ThrowError(node, refValue,XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -184,17 +184,17 @@ namespace XMLS
 			{
 				// This error message carries the raw index text without the "index:" prefix used
 				// elsewhere.
-				shell.ThrowError(node, index ,1);
+				shell.ThrowError(node, index ,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetVar(refValue, out arr))
 			{
-				shell.ThrowError(node, "ref:" + refValue,1);
+				shell.ThrowError(node, "ref:" + refValue,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetValue(value, out obj))
 			{
-				shell.ThrowError(node, "value:" + value ,1);
+				shell.ThrowError(node, "value:" + value ,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -203,7 +203,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue,3);
+				shell.ThrowError(node, refValue,XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;

@@ -64,7 +64,7 @@ namespace XMLS
 						if (shell.GetValue(svarList2[k],out varValue))
 							subShell.VarTable[svarList1[k]] = varValue;
 						else
-							return shell.Error(node,svarList2[k],1);
+							return shell.Error(node,svarList2[k],XError.VAR_NOT_EXISTS);
 					}
 				}
 			}

@@ -50,7 +50,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -61,7 +61,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -77,7 +77,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -88,7 +88,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -103,7 +103,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -114,7 +114,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -129,7 +129,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -140,7 +140,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -155,7 +155,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -166,7 +166,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -181,7 +181,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -192,7 +192,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -207,7 +207,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -218,7 +218,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -234,7 +234,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -245,7 +245,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -262,7 +262,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -273,7 +273,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -281,7 +281,7 @@ namespace XMLS
 
 			if (!shell.GetValueInteger(ValueStr,out value))
 			{
-				shell.ThrowError(node,"value:"+ValueStr,1);
+				shell.ThrowError(node,"value:"+ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 
@@ -298,7 +298,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -309,7 +309,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -317,7 +317,7 @@ namespace XMLS
 
 			if (!shell.GetVar(ValueStr,out obj))
 			{
-				shell.ThrowError(node,"value:"+ValueStr,1);
+				shell.ThrowError(node,"value:"+ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -326,7 +326,7 @@ namespace XMLS
 			}
 			catch
 			{
-				return shell.Error(node,"value:"+ValueStr,4);
+				return shell.Error(node,"value:"+ValueStr,XError.VAR_BAD);
 			}
 
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] 
@@ -342,7 +342,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -353,7 +353,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -361,7 +361,7 @@ namespace XMLS
 
 			if (!shell.GetVar(ValueStr,out obj))
 			{
-				shell.ThrowError(node,ValueStr,1);
+				shell.ThrowError(node,ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -370,7 +370,7 @@ namespace XMLS
 			}
 			catch
 			{
-				return shell.Error(node,"value:"+ValueStr,4);
+				return shell.Error(node,"value:"+ValueStr,XError.VAR_BAD);
 			}
 
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] 
@@ -386,7 +386,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -397,7 +397,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,refn,4);
+					return shell.Error(node,refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -405,7 +405,7 @@ namespace XMLS
 
 			if (!shell.GetVar(ValueStr,out obj))
 			{
-				shell.ThrowError(node,"value:"+ValueStr,1);
+				shell.ThrowError(node,"value:"+ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -414,7 +414,7 @@ namespace XMLS
 			}
 			catch
 			{
-				return shell.Error(node,ValueStr,4);
+				return shell.Error(node,ValueStr,XError.VAR_BAD);
 			}
 
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] 
@@ -430,7 +430,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -441,7 +441,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -449,7 +449,7 @@ namespace XMLS
 
 			if (!shell.GetValueInteger(ValueStr,out value))
 			{
-				shell.ThrowError(node,"value:"+ValueStr,1);
+				shell.ThrowError(node,"value:"+ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 
@@ -466,7 +466,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -477,7 +477,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -485,7 +485,7 @@ namespace XMLS
 
 			if (!shell.GetVar(ValueStr,out obj))
 			{
-				shell.ThrowError(node,ValueStr,1);
+				shell.ThrowError(node,ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -494,7 +494,7 @@ namespace XMLS
 			}
 			catch
 			{
-				return shell.Error(node,"value:"+ValueStr,4);
+				return shell.Error(node,"value:"+ValueStr,XError.VAR_BAD);
 			}
 
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] 
@@ -510,7 +510,7 @@ namespace XMLS
 			object obj;
 			if(!shell.GetVar(refn,out obj))
 			{
-				shell.ThrowError(node,refn,1);
+				shell.ThrowError(node,refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(obj is DateTime))
@@ -521,7 +521,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -529,7 +529,7 @@ namespace XMLS
 
 			if (!shell.GetVar(ValueStr,out obj))
 			{
-				shell.ThrowError(node,"value:"+ValueStr,1);
+				shell.ThrowError(node,"value:"+ValueStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -538,7 +538,7 @@ namespace XMLS
 			}
 			catch
 			{
-				return shell.Error(node,"value:"+ValueStr,4);
+				return shell.Error(node,"value:"+ValueStr,XError.VAR_BAD);
 			}
 
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] 
@@ -554,7 +554,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -565,7 +565,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"ref:"+refn,4);
+					return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 				}
 			}
 			else
@@ -573,7 +573,7 @@ namespace XMLS
 
 			if(!shell.GetVar(dataStr,out refObj))
 			{
-				shell.ThrowError(node,"data:"+dataStr,1);
+				shell.ThrowError(node,"data:"+dataStr,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is DateTime))
@@ -584,7 +584,7 @@ namespace XMLS
 				}
 				catch
 				{
-					return shell.Error(node,"data:"+dataStr,4);
+					return shell.Error(node,"data:"+dataStr,XError.VAR_BAD);
 				}
 			}
 			else
@@ -602,7 +602,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,refn,1);
+				shell.ThrowError(node,refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is TimeSpan))
@@ -616,7 +616,7 @@ namespace XMLS
 					}
 					catch
 					{
-						return shell.Error(node,"ref:"+refn,4);
+						return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 					}
 				}
 				else
@@ -636,7 +636,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is TimeSpan))
@@ -650,7 +650,7 @@ namespace XMLS
 					}
 					catch
 					{
-						return shell.Error(node,"ref:"+refn,4);
+						return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 					}
 				}
 				else
@@ -670,7 +670,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is TimeSpan))
@@ -684,7 +684,7 @@ namespace XMLS
 					}
 					catch
 					{
-						return shell.Error(node,"ref:"+refn,4);
+						return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 					}
 				}
 				else
@@ -704,7 +704,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is TimeSpan))
@@ -718,7 +718,7 @@ namespace XMLS
 					}
 					catch
 					{
-						return shell.Error(node,"ref:"+refn,4);
+						return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 					}
 				}
 				else
@@ -738,7 +738,7 @@ namespace XMLS
 			object refObj;
 			if(!shell.GetVar(refn,out refObj))
 			{
-				shell.ThrowError(node,"ref:"+refn,1);
+				shell.ThrowError(node,"ref:"+refn,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			else if(!(refObj is TimeSpan))
@@ -752,7 +752,7 @@ namespace XMLS
 					}
 					catch
 					{
-						return shell.Error(node,"ref:"+refn,4);
+						return shell.Error(node,"ref:"+refn,XError.VAR_BAD);
 					}
 				}
 				else

@@ -104,7 +104,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -112,13 +112,13 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string sql = ((XmlElement)node).GetAttribute("sql");
 			if(XMLSTextParse.ParseValues(shell,node,ref sql,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				return shell.Error(node,sql,1);
+				return shell.Error(node,sql,XError.VAR_NOT_EXISTS);
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataSet(sql).Tables[0];
 			return XMLSRun.Continue;
@@ -140,7 +140,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -148,13 +148,13 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string sql = ((XmlElement)node).GetAttribute("sql");
 			if(XMLSTextParse.ParseValues(shell,node,ref sql,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				return shell.Error(node,sql,1);
+				return shell.Error(node,sql,XError.VAR_NOT_EXISTS);
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataRow(sql);  
 			return XMLSRun.Continue;
@@ -176,7 +176,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -184,13 +184,13 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string sql = ((XmlElement)node).GetAttribute("sql");
 			if(XMLSTextParse.ParseValues(shell,node,ref sql,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				return shell.Error(node,sql,1);
+				return shell.Error(node,sql,XError.VAR_NOT_EXISTS);
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataMap(sql);
 
@@ -213,7 +213,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -221,13 +221,13 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string sql = ((XmlElement)node).GetAttribute("sql");
 			if(XMLSTextParse.ParseValues(shell,node,ref sql,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				return shell.Error(node,sql,1);
+				return shell.Error(node,sql,XError.VAR_NOT_EXISTS);
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.ExecuteScalar(sql);
 			return XMLSRun.Continue;
@@ -249,7 +249,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -257,13 +257,13 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string sql = ((XmlElement)node).GetAttribute("sql");
 			if(XMLSTextParse.ParseValues(shell,node,ref sql,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				return shell.Error(node,sql,1);
+				return shell.Error(node,sql,XError.VAR_NOT_EXISTS);
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.ExecuteNonQuery(sql);
 			return XMLSRun.Continue;
@@ -285,7 +285,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -293,13 +293,13 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string sql = ((XmlElement)node).GetAttribute("sql");
 			if(XMLSTextParse.ParseValues(shell,node,ref sql,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				return shell.Error(node,sql,1);
+				return shell.Error(node,sql,XError.VAR_NOT_EXISTS);
 			}
 			//解析标签-结束
             shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.ExecuteTransaction(sql)?1:0;
@@ -322,7 +322,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -330,14 +330,14 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string table = ((XmlElement)node).GetAttribute("table");
 			string refObj = ((XmlElement)node).GetAttribute("data");
 			if(!shell.GetVar(refObj,out connObj))
 			{
-				shell.ThrowError(node,refObj,1);
+				shell.ThrowError(node,refObj,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable data;
@@ -347,12 +347,12 @@ namespace XMLS
 			}
 			else
 			{
-				return shell.Error(node,"ref:" + refObj,3);
+				return shell.Error(node,"ref:" + refObj,XError.VAR_FORMAT);
 			}
 			string verify = ((XmlElement)node).GetAttribute("verify");
 			if(!shell.GetValueString(table,out table))
 			{
-				shell.ThrowError(node,table,1);
+				shell.ThrowError(node,table,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			XMLSVerify xsVerify = null;
@@ -360,7 +360,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(verify,out connObj))
 				{
-					return shell.Error(node,verify,1);
+					return shell.Error(node,verify,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSVerify)
 				{
@@ -368,7 +368,7 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,verify,3);
+					return shell.Error(node,verify,XError.VAR_FORMAT);
 				}
 			}
 			StringBuilder sbSql = new StringBuilder();			//Sql语句
@@ -396,7 +396,7 @@ namespace XMLS
 							case VerifyType.Num:
 								if(!XMLSTagVerify.IsNumeric(Convert.ToString(item.Value)))
 								{
-									return shell.Error(node,item.Key + ":" + item.Value,4);
+									return shell.Error(node,item.Key + ":" + item.Value,XError.VAR_BAD);
 								}
 								sbValue.AppendFormat("{0},",item.Value);
 							break;
@@ -447,7 +447,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -455,7 +455,7 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string table = ((XmlElement)node).GetAttribute("table");	//表名
@@ -464,17 +464,17 @@ namespace XMLS
 			string verify = ((XmlElement)node).GetAttribute("verify");	//验证
 			if(!shell.GetValueString(table,out table))
 			{
-				shell.ThrowError(node,"table:" + table,1);
+				shell.ThrowError(node,"table:" + table,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if(!shell.GetValueString(key,out key))
 			{
-				shell.ThrowError(node,"key:" + key,1);
+				shell.ThrowError(node,"key:" + key,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if(!shell.GetVar(refObj,out connObj))
 			{
-				shell.ThrowError(node,"ref:" + refObj,1);
+				shell.ThrowError(node,"ref:" + refObj,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable data;
@@ -484,14 +484,14 @@ namespace XMLS
 			}
 			else
 			{
-				return shell.Error(node,"ref:" + refObj,3);
+				return shell.Error(node,"ref:" + refObj,XError.VAR_FORMAT);
 			}
 			XMLSVerify xsVerify = null;
 			if(verify!=string.Empty)
 			{
 				if(!shell.GetVar(verify,out connObj))
 				{
-					return shell.Error(node,"verify:" + verify,1);
+					return shell.Error(node,"verify:" + verify,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSVerify)
 				{
@@ -499,7 +499,7 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"verify:" + verify,3);
+					return shell.Error(node,"verify:" + verify,XError.VAR_FORMAT);
 				}
 			}
 			//获取数据库类型
@@ -529,7 +529,7 @@ namespace XMLS
 								case VerifyType.Num:
 									if(!XMLSTagVerify.IsNumeric(Convert.ToString(item.Value)))
 									{
-										return shell.Error(node,item.Key + ":" + item.Value,4);
+										return shell.Error(node,item.Key + ":" + item.Value,XError.VAR_BAD);
 									}
 									sbSql.AppendFormat("[{0}]={1},",item.Key,item.Value);
 								break;
@@ -571,7 +571,7 @@ namespace XMLS
 							case VerifyType.Num:
 								if(!XMLSTagVerify.IsNumeric(Convert.ToString(data[key])))
 								{
-									return shell.Error(node,key + ":" + data[key],4);
+									return shell.Error(node,key + ":" + data[key],XError.VAR_BAD);
 								}
 								sbSql.AppendFormat(" where [{0}]={1}" ,key,data[key].ToString().Replace("'","''"));
 							break;
@@ -623,7 +623,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -631,7 +631,7 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			XMLSDbType dbType = db.GetDbType();
@@ -642,12 +642,12 @@ namespace XMLS
 			
 			if(!shell.GetValueString(value,out value))
 			{
-				shell.ThrowError(node,value,1);
+				shell.ThrowError(node,value,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if(!shell.GetValueString(table,out table))
 			{
-				shell.ThrowError(node,table,1);
+				shell.ThrowError(node,table,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			XMLSVerify xsVerify = null;
@@ -656,7 +656,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(verify,out connObj))
 				{
-					return shell.Error(node,"verify:" + verify,1);
+					return shell.Error(node,"verify:" + verify,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSVerify)
 				{
@@ -665,7 +665,7 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"verify:" + verify,3);
+					return shell.Error(node,"verify:" + verify,XError.VAR_FORMAT);
 				}
 			}
 			int num = 0;	
@@ -687,7 +687,7 @@ namespace XMLS
 							case VerifyType.Num:case VerifyType.Var:
 								if(vf.Type==VerifyType.Num && !XMLSTagVerify.IsNumeric(values[i]))
 								{
-									return shell.Error(node,key + ":" + values[i],4);
+									return shell.Error(node,key + ":" + values[i],XError.VAR_BAD);
 								}
 								sbSql.AppendFormat("{0},",values[i]);
 							break;
@@ -740,7 +740,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -748,36 +748,36 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string table = ((XmlElement)node).GetAttribute("table");		//表名
 			if(!shell.GetValueString(table,out table))
 			{
-				shell.ThrowError(node,table,1);
+				shell.ThrowError(node,table,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string columns = ((XmlElement)node).GetAttribute("columns");	//列名
 			if(!shell.GetValueString(columns,out columns))
 			{
-				shell.ThrowError(node,columns,1);
+				shell.ThrowError(node,columns,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string order = ((XmlElement)node).GetAttribute("order");		//排序		
 			if(!shell.GetValueString(order,out order))
 			{
-				shell.ThrowError(node,order,1);
+				shell.ThrowError(node,order,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string where = ((XmlElement)node).GetAttribute("where");		//条件
 			if(!shell.GetValueString(where,out where))
 			{
-				shell.ThrowError(node,where,1);
+				shell.ThrowError(node,where,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if(XMLSTextParse.ParseValues(shell,node,ref where,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				shell.ThrowError(node,where,1);
+				shell.ThrowError(node,where,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string count = ((XmlElement)node).GetAttribute("count");	//行数
@@ -786,7 +786,7 @@ namespace XMLS
 				int intCount;
 				if(!shell.GetValueInteger(count,out intCount))
 				{
-					shell.ThrowError(node,count,1);
+					shell.ThrowError(node,count,XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 				int index;
@@ -794,14 +794,14 @@ namespace XMLS
 				string itemIndex = ((XmlElement)node).GetAttribute("index");	//索引
 				if(!shell.GetValueInteger(itemIndex,out index))
 				{
-					shell.ThrowError(node,itemIndex,1);
+					shell.ThrowError(node,itemIndex,XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 				index = index<1?1:index;
 				string itemSize = ((XmlElement)node).GetAttribute("size");		//大小
 				if(!shell.GetValueInteger(itemSize,out  size))
 				{
-					shell.ThrowError(node,itemSize,1);
+					shell.ThrowError(node,itemSize,XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 				shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataSet(XMLSSqlHelp.SelectConditionOrderPage(table,columns,where,order,size,index,intCount)).Tables[0];
@@ -829,7 +829,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -837,19 +837,19 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string table = ((XmlElement)node).GetAttribute("table");	//表名
 			if(!shell.GetValueString(table,out table))
 			{
-				shell.ThrowError(node,table,1);
+				shell.ThrowError(node,table,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string where = ((XmlElement)node).GetAttribute("where");	//条件
 			if(!shell.GetValueString(where,out where))
 			{
-				shell.ThrowError(node,where,1);
+				shell.ThrowError(node,where,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if(where==string.Empty)
@@ -858,7 +858,7 @@ namespace XMLS
 			}
 			if(XMLSTextParse.ParseValues(shell,node,ref where,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				shell.ThrowError(node,where,1);
+				shell.ThrowError(node,where,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = Convert.ToInt32(db.ExecuteScalar(String.Format("select count(*) from {0} where {1}",table,where)));
@@ -881,7 +881,7 @@ namespace XMLS
 			{
 				if(!shell.GetVar(connection,out connObj))
 				{
-					return shell.Error(node,"connection:" + connection,1);
+					return shell.Error(node,"connection:" + connection,XError.VAR_NOT_EXISTS);
 				}
 				if(connObj is XMLSIDb)
 				{
@@ -889,30 +889,30 @@ namespace XMLS
 				}
 				else
 				{
-					return shell.Error(node,"connection:" + connection,3);
+					return shell.Error(node,"connection:" + connection,XError.VAR_FORMAT);
 				}
 			}
 			string table = ((XmlElement)node).GetAttribute("table");	//表名
 			if(!shell.GetValueString(table,out table))
 			{
-				shell.ThrowError(node,table,1);
+				shell.ThrowError(node,table,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string where = ((XmlElement)node).GetAttribute("where");	//条件
 			if(!shell.GetValueString(where,out where))
 			{
-				shell.ThrowError(node,where,1);
+				shell.ThrowError(node,where,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			string columns = ((XmlElement)node).GetAttribute("columns");	//列名
 			if(!shell.GetValueString(columns,out columns))
 			{
-				shell.ThrowError(node,columns,1);
+				shell.ThrowError(node,columns,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if(XMLSTextParse.ParseValues(shell,node,ref where,new char[]{' ','=',',','\'','(',')',';','>','<'})!=XMLSRun.Continue)
 			{
-				shell.ThrowError(node,where,1);
+				shell.ThrowError(node,where,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			shell.VarTable[((XmlElement)node).GetAttribute("name")] = db.DataMap(String.Format("select {0} from {1} where {2}",columns,table,where));

@@ -94,7 +94,7 @@ namespace XMLS
             {
                 if (!shell.GetVar(format, out returnValue))
                 {
-                    return shell.Error(node, format, 1);
+                    return shell.Error(node, format, XError.VAR_NOT_EXISTS);
                 }
                 if (returnValue is XMLSTextParse)
                 {
@@ -102,7 +102,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "format:" + format, 3);
+                    return shell.Error(node, "format:" + format, XError.VAR_FORMAT);
                 }
                 varMap = new Hashtable();
             }
@@ -131,13 +131,13 @@ namespace XMLS
                     // attribute is taken as the target variable name.
                     case "theName":
                         if (!shell.GetValueString(attribute.Value, out theName)) {
-                            return shell.Error(node,"theName" + attribute.Name,1);
+                            return shell.Error(node,"theName" + attribute.Name,XError.VAR_NOT_EXISTS);
                         }
                         varValue.Append(" name=\"" + HttpUtility.HtmlEncode(theName) + "\"");
                         break;
                     case "value":
                         if (!shell.GetValueString(attribute.Value, out theValue)) {
-                            return shell.Error(node, "value:" + attribute.Value, 1);
+                            return shell.Error(node, "value:" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         varValue.Append(" value=\"" + HttpUtility.HtmlEncode(theValue) + "\"");
                         break;
@@ -166,7 +166,7 @@ namespace XMLS
                         }
                         else
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         break;
                 }
@@ -222,7 +222,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node,"appendTo:"+asvarName,1);
+                    return shell.Error(node,"appendTo:"+asvarName,XError.VAR_NOT_EXISTS);
                 }
             }
             else
@@ -266,7 +266,7 @@ namespace XMLS
             {
                 if (!shell.GetVar(format, out returnValue))
                 {
-                    return shell.Error(node, format, 1);
+                    return shell.Error(node, format, XError.VAR_NOT_EXISTS);
                 }
                 if (returnValue is XMLSTextParse)
                 {
@@ -274,7 +274,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "format:" + format, 3);
+                    return shell.Error(node, "format:" + format, XError.VAR_FORMAT);
                 }
                 varMap = new Hashtable();
             }
@@ -301,7 +301,7 @@ namespace XMLS
                        
                     case "theName":
                         if (!shell.GetValueString(attribute.Value, out theName)) {
-                            return shell.Error(node,"theName" + attribute.Name,1);
+                            return shell.Error(node,"theName" + attribute.Name,XError.VAR_NOT_EXISTS);
                         }
                         varValue.Append(" name=\"" + HttpUtility.HtmlEncode(theName) + "\"");
                         break;
@@ -311,7 +311,7 @@ namespace XMLS
                     case "theMethod":
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, "theMethod" + attribute.Name, 1);
+                            return shell.Error(node, "theMethod" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         varValue.Append(" method=\"" + HttpUtility.HtmlEncode(theName) + "\"");
                         break;
@@ -321,7 +321,7 @@ namespace XMLS
                     case "background":
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
 
                         // URL attributes are mapped through GetWebPath, then HTML-encoded like the
@@ -342,7 +342,7 @@ namespace XMLS
                     default:
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         else
                         {
@@ -416,7 +416,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "appendTo:" + varName, 1);
+                    return shell.Error(node, "appendTo:" + varName, XError.VAR_NOT_EXISTS);
                 }
             }
             else
@@ -458,7 +458,7 @@ namespace XMLS
             {
                 if (!shell.GetVar(format, out returnValue))
                 {
-                    return shell.Error(node, format, 1);
+                    return shell.Error(node, format, XError.VAR_NOT_EXISTS);
                 }
                 if (returnValue is XMLSTextParse)
                 {
@@ -466,7 +466,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "format:" + format, 3);
+                    return shell.Error(node, "format:" + format, XError.VAR_FORMAT);
                 }
                 varMap = new Hashtable();
             }
@@ -487,7 +487,7 @@ namespace XMLS
                     case "theName":
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, "theName" + attribute.Name, 1);
+                            return shell.Error(node, "theName" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         break;
                         
@@ -498,14 +498,14 @@ namespace XMLS
                     case "url":
                         if (!shell.GetValueString(attribute.Value, out theUrl))
                         {
-                            return shell.Error(node, "url" + attribute.Name, 1);
+                            return shell.Error(node, "url" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         break;
 
                     case "value":
                         if (!shell.GetValueString(attribute.Value, out theValue))
                         {
-                            return shell.Error(node, "value" + attribute.Name, 1);
+                            return shell.Error(node, "value" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         break;
                         
@@ -519,7 +519,7 @@ namespace XMLS
                         string other;
                         if (!shell.GetValueString(attribute.Value, out other))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
 
                         if (textParse != null && textParse.Contains(attribute.Name))
@@ -583,7 +583,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "appendTo:" + asvarName, 1);
+                    return shell.Error(node, "appendTo:" + asvarName, XError.VAR_NOT_EXISTS);
                 }
             }
             else
@@ -626,7 +626,7 @@ namespace XMLS
             {
                 if (!shell.GetVar(format, out returnValue))
                 {
-                    return shell.Error(node, format, 1);
+                    return shell.Error(node, format, XError.VAR_NOT_EXISTS);
                 }
                 if (returnValue is XMLSTextParse)
                 {
@@ -634,7 +634,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "format:" + format, 3);
+                    return shell.Error(node, "format:" + format, XError.VAR_FORMAT);
                 }
                 varMap = new Hashtable();
             }
@@ -659,21 +659,21 @@ namespace XMLS
                     case "theName":
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, "theName" + attribute.Name, 1);
+                            return shell.Error(node, "theName" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         break;
 
                     case "value":
                         if (!shell.GetValueString(attribute.Value, out theValue))
                         {
-                            return shell.Error(node, "value" + attribute.Name, 1);
+                            return shell.Error(node, "value" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         break;
 
                     case "checked":
                         if (!shell.GetValueString(attribute.Value, out theChecked))
                         {
-                            return shell.Error(node, "checked" + attribute.Name, 1);
+                            return shell.Error(node, "checked" + attribute.Name, XError.VAR_NOT_EXISTS);
                         }
                         break;
 
@@ -686,7 +686,7 @@ namespace XMLS
                     default:
                         if (!shell.GetValueString(attribute.Value, out result))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
 
                         if (textParse != null && textParse.Contains(attribute.Name))
@@ -758,7 +758,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "appendTo:" + asvarName, 1);
+                    return shell.Error(node, "appendTo:" + asvarName, XError.VAR_NOT_EXISTS);
                 }
             }
             else
@@ -800,7 +800,7 @@ namespace XMLS
             {
                 if (!shell.GetVar(format, out returnValue))
                 {
-                    return shell.Error(node, format, 1);
+                    return shell.Error(node, format, XError.VAR_NOT_EXISTS);
                 }
                 if (returnValue is XMLSTextParse)
                 {
@@ -808,7 +808,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "format:" + format, 3);
+                    return shell.Error(node, "format:" + format, XError.VAR_FORMAT);
                 }
                 varMap = new Hashtable();
             }
@@ -832,7 +832,7 @@ namespace XMLS
                     case "theName":
                         if (!shell.GetValueString(attribute.Value, out result))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
 
                         varValue.Append("name=\"" + HttpUtility.HtmlEncode(result) + "\" ");
@@ -840,7 +840,7 @@ namespace XMLS
                     case "value":
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         break;
                     case "method":
@@ -850,7 +850,7 @@ namespace XMLS
                     default:
                         if (!shell.GetValueString(attribute.Value, out theValue))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         if (textParse != null && textParse.Contains(attribute.Name))
                         {
@@ -907,7 +907,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "appendTo:" + asvarName, 1);
+                    return shell.Error(node, "appendTo:" + asvarName, XError.VAR_NOT_EXISTS);
                 }
             }
             else
@@ -951,7 +951,7 @@ namespace XMLS
             {
                 if (!shell.GetVar(format, out returnValue))
                 {
-                    return shell.Error(node, format, 1);
+                    return shell.Error(node, format, XError.VAR_NOT_EXISTS);
                 }
                 if (returnValue is XMLSTextParse)
                 {
@@ -959,7 +959,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "format:" + format, 3);
+                    return shell.Error(node, "format:" + format, XError.VAR_FORMAT);
                 }
                 varMap = new Hashtable();
             }
@@ -984,7 +984,7 @@ namespace XMLS
                     case "theName":
                         if (!shell.GetValueString(attribute.Value, out theName))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         varValue.Append("name=\"" + HttpUtility.HtmlEncode(theName) + "\" ");
                         break;
@@ -992,7 +992,7 @@ namespace XMLS
                     case "value":
                         if (!shell.GetValueString(attribute.Value, out theValue))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
                         break;
 
@@ -1005,7 +1005,7 @@ namespace XMLS
                     default:
                         if (!shell.GetValueString(attribute.Value, out result))
                         {
-                            return shell.Error(node, attribute.Name + ":" + attribute.Value, 1);
+                            return shell.Error(node, attribute.Name + ":" + attribute.Value, XError.VAR_NOT_EXISTS);
                         }
 
                         if (textParse != null && textParse.Contains(attribute.Name))
@@ -1051,11 +1051,11 @@ namespace XMLS
                         textField = ((XmlElement)childNode).GetAttribute("textField");
                         if (!shell.GetVar(((XmlElement)childNode).GetAttribute("data"), out returnValue))
                         {
-                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), 1);
+                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_NOT_EXISTS);
                         }
                         if (!(returnValue is DataTable))
                         {
-                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), 3);
+                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_FORMAT);
                         }
                         else
                         {
@@ -1092,11 +1092,11 @@ namespace XMLS
                         ((XmlElement)childNode).GetAttribute("textField");
                         if (!shell.GetVar(((XmlElement)childNode).GetAttribute("data"), out returnValue))
                         {
-                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), 1);
+                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_NOT_EXISTS);
                         }
                         if (!(returnValue is Hashtable))
                         {
-                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), 3);
+                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_FORMAT);
                         }
                         else
                         {
@@ -1124,11 +1124,11 @@ namespace XMLS
                         
                         if (!shell.GetVar(((XmlElement)childNode).GetAttribute("data"), out returnValue))
                         {
-                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), 1);
+                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_NOT_EXISTS);
                         }
                         if (!(returnValue is ArrayList))
                         {
-                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), 3);
+                            return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_FORMAT);
                         }
                         else
                         {
@@ -1194,7 +1194,7 @@ namespace XMLS
                 }
                 else
                 {
-                    return shell.Error(node, "appendTo:" + asvarName, 1);
+                    return shell.Error(node, "appendTo:" + asvarName, XError.VAR_NOT_EXISTS);
                 }
             }
             else

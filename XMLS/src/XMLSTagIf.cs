@@ -19,13 +19,13 @@ namespace XMLS
 			object res;
 			if (!shell.GetValue(value, out res))
 			{
-				shell.ThrowError(node, value, 1);
+				shell.ThrowError(node, value, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object compRes;
 			if (!shell.GetValue(compare, out compRes))
 			{
-				shell.ThrowError(node, compare, 1);
+				shell.ThrowError(node, compare, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			bool bRes =false;

@@ -85,7 +85,7 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), 1);
+				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -97,7 +97,7 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable map;
@@ -107,7 +107,7 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			string src;
@@ -143,7 +143,7 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), 1);
+				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -161,13 +161,13 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -177,7 +177,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -190,13 +190,13 @@ namespace XMLS
 			string value = ((XmlElement)(node)).GetAttribute("value");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), 1);
+				shell.ThrowError(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable hash;
@@ -206,7 +206,7 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			// With no value attribute, the inner text is expanded as a template and stored as a
@@ -215,7 +215,7 @@ namespace XMLS
 			{
 				if (!shell.GetValue(value, out obj))
 				{
-					shell.ThrowError(node, "value:" + value, 1);
+					shell.ThrowError(node, "value:" + value, XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 				hash[key] = obj;
@@ -236,13 +236,13 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue,1);
+				shell.ThrowError(node, refValue,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -251,7 +251,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue,3);
+				shell.ThrowError(node, refValue,XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -264,13 +264,13 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue,1);
+				shell.ThrowError(node, refValue,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -279,7 +279,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue,3);
+				shell.ThrowError(node, refValue,XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -294,13 +294,13 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"),1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"),XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object tab;
 			if (!shell.GetVar(refValue, out tab))
 			{
-				shell.ThrowError(node, refValue,1);
+				shell.ThrowError(node, refValue,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -309,7 +309,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue,3);
+				shell.ThrowError(node, refValue,XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -321,7 +321,7 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable table;
@@ -331,7 +331,7 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			StringBuilder buffer = new StringBuilder();
@@ -349,13 +349,13 @@ namespace XMLS
 			string key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), 1);
+				shell.ThrowError(node, ((XmlElement)(node)).GetAttribute("key"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			object tab;
 			if (!shell.GetVar(refValue, out tab))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable table;
@@ -383,7 +383,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -395,7 +395,7 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -406,7 +406,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;

@@ -41,7 +41,7 @@ namespace XMLS
             // token separators; any nonzero result is treated as failure.
             if ( XMLSTextParse.ParseEval( shell, node, ref value, new char[] { ' ', '+', '-', '*', '/', '%', '(', ')' } ) != 0 )
             {
-				shell.ThrowError( node, "value:" + value, 1 );
+				shell.ThrowError( node, "value:" + value, XError.VAR_NOT_EXISTS );
 				return XMLSRun.Error;
 			}
 
@@ -63,19 +63,19 @@ namespace XMLS
             Object o;
             if (!shell.GetValue(value, out o)) 
             {
-                shell.ThrowError(node, value, 1);
+                shell.ThrowError(node, value, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             int iDigits;
             if (!shell.GetValueInteger(digits, out iDigits))
             {
-                shell.ThrowError(node, digits, 1);
+                shell.ThrowError(node, digits, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             // Only a double is rounded; an int or decimal value is reported as error 3.
             if (!(o is double))
             {
-                return shell.Error(node, value, 3);
+                return shell.Error(node, value, XError.VAR_FORMAT);
             }
             double d = (double)o;
             // Math.Round uses banker's rounding by default, so Math.Round(2.5, 0) is 2 and digits
@@ -104,7 +104,7 @@ namespace XMLS
                 int iMax, iMin;
                 if ( !shell.GetValueInteger( max, out iMax ) )
                 {
-                    shell.ThrowError( node, max, 1 );
+                    shell.ThrowError( node, max, XError.VAR_NOT_EXISTS );
                     return XMLSRun.Error;
                 }
                 string min = ( (XmlElement)node ).GetAttribute( "min" );
@@ -112,7 +112,7 @@ namespace XMLS
                 {
                     if ( !shell.GetValueInteger( min, out iMin ) )
                     {
-                        shell.ThrowError( node, min, 1 );
+                        shell.ThrowError( node, min, XError.VAR_NOT_EXISTS );
                         return XMLSRun.Error;
                     }
 

@@ -30,7 +30,7 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string value = HttpContext.Current.Request.QueryString.Get(key);
@@ -51,7 +51,7 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string[] keys = key.Split(',');
@@ -81,7 +81,7 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string value = HttpContext.Current.Request.Form[key];
@@ -102,7 +102,7 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string[] keys = key.Split(',');
@@ -133,13 +133,13 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, "key:" + key, 1);
+                shell.ThrowError(node, "key:" + key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             HttpPostedFile postedFile = HttpContext.Current.Request.Files[key];
             if (postedFile == null)
             {
-                return shell.Error(node, "key:" + key, 1);
+                return shell.Error(node, "key:" + key, XError.VAR_NOT_EXISTS);
             }
             if (doStr == "getExtension")
             {
@@ -154,7 +154,7 @@ namespace XMLS
             string path = ((XmlElement)node).GetAttribute("path");
             if (!shell.GetValueString(path, out path))
             {
-                shell.ThrowError(node, "path:" + path, 1);
+                shell.ThrowError(node, "path:" + path, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string fileName = ((XmlElement)node).GetAttribute("fileName");
@@ -162,7 +162,7 @@ namespace XMLS
             {
                 if (!shell.GetValueString(fileName, out fileName))
                 {
-                    shell.ThrowError(node, "fileName:" + fileName, 1);
+                    shell.ThrowError(node, "fileName:" + fileName, XError.VAR_NOT_EXISTS);
                     return XMLSRun.Error;
                 }
                 fileName = fileName + System.IO.Path.GetExtension(postedFile.FileName).ToLower();
@@ -198,7 +198,7 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             shell.VarTable[((XmlElement)node).GetAttribute("name")] = HttpContext.Current.Session[key];
@@ -210,13 +210,13 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string value = ((XmlElement)node).GetAttribute("value");
             if (!shell.GetValueString(value, out value))
             {
-                shell.ThrowError(node, value, 1);
+                shell.ThrowError(node, value, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             HttpContext.Current.Session[key] = value;
@@ -232,7 +232,7 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             HttpCookie cookie = HttpContext.Current.Request.Cookies[key];
@@ -245,20 +245,20 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             string value = ((XmlElement)node).GetAttribute("expires");
             int ic = 0;
             if (!shell.GetValueInteger(value, out ic))
             {
-                shell.ThrowError(node, value, 1);
+                shell.ThrowError(node, value, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             value = ((XmlElement)node).GetAttribute("value");
             if (!shell.GetValueString(value, out value))
             {
-                shell.ThrowError(node, value, 1);
+                shell.ThrowError(node, value, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             HttpContext.Current.Response.Cookies[key].Value = value;

@@ -31,7 +31,7 @@ namespace XMLS
             {
                 shell.LoadIncludeXml(file + ".config", dir);
             } else {
-                shell.ThrowError(node, file, 1);
+                shell.ThrowError(node, file, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             
@@ -79,7 +79,7 @@ namespace XMLS
                         }
                         else
                         {
-                            shell.ThrowError(node, attr.Name + ":" + attr.Value, 1);
+                            shell.ThrowError(node, attr.Name + ":" + attr.Value, XError.VAR_NOT_EXISTS);
                             return XMLSRun.Error;
                         }
                         break;
@@ -114,7 +114,7 @@ namespace XMLS
             {
                 if (!shell.GetValueString(value, out value))
                 {
-                    shell.ThrowError(node, "value:" + value, 1);
+                    shell.ThrowError(node, "value:" + value, XError.VAR_NOT_EXISTS);
                     return XMLSRun.Error;
                 }
                 shell.Instance.OutBuffer.Append(value);
@@ -143,14 +143,14 @@ namespace XMLS
             string key = ((XmlElement)node).GetAttribute("key");
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, "key:" + key, 1);
+                shell.ThrowError(node, "key:" + key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             if (value != string.Empty)
             {
                 if (!shell.GetValueString(value, out value))
                 {
-                    shell.ThrowError(node, "value:" + value, 1);
+                    shell.ThrowError(node, "value:" + value, XError.VAR_NOT_EXISTS);
                     return XMLSRun.Error;
                 }
                 shell.Instance.OutMap[key] = value;
@@ -184,7 +184,7 @@ namespace XMLS
             string uStr;
             if (!shell.GetValueString(url, out uStr))
             {
-                shell.ThrowError(node, "url:" + url, 1);
+                shell.ThrowError(node, "url:" + url, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             HttpContext.Current.Response.Redirect(shell.GetWebPath(uStr), true);
@@ -196,7 +196,7 @@ namespace XMLS
             string value = ((XmlElement)node).GetAttribute("value");
             if (!shell.GetValueString(value, out value))
             {
-                shell.ThrowError(node, "value:" + value, 1);
+                shell.ThrowError(node, "value:" + value, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             StringBuilder sb = new StringBuilder();

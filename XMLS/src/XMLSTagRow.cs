@@ -35,13 +35,13 @@ namespace XMLS
             // not the raw attribute, is passed to the error.
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             object obj;
             if (!shell.GetVar(name, out obj))
             {
-                shell.ThrowError(node, name, 1);
+                shell.ThrowError(node, name, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
 
@@ -54,7 +54,7 @@ namespace XMLS
             }
             catch
             {
-                shell.ThrowError(node, name, 3);
+                shell.ThrowError(node, name, XError.VAR_FORMAT);
                 return XMLSRun.Error;
             }
             return XMLSRun.Continue;
@@ -66,7 +66,7 @@ namespace XMLS
             object obj;
             if (!shell.GetVar(name, out obj))
             {
-                shell.ThrowError(node, name, 1);
+                shell.ThrowError(node, name, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
 
@@ -78,7 +78,7 @@ namespace XMLS
             }
             else
             {
-                shell.ThrowError(node, name, 3);
+                shell.ThrowError(node, name, XError.VAR_FORMAT);
                 return XMLSRun.Error;
             }
 
@@ -100,13 +100,13 @@ namespace XMLS
 
             if (!shell.GetValueString(key, out key))
             {
-                shell.ThrowError(node, key, 1);
+                shell.ThrowError(node, key, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
             object obj;
             if (!shell.GetVar(name, out obj))
             {
-                shell.ThrowError(node, name, 1);
+                shell.ThrowError(node, name, XError.VAR_NOT_EXISTS);
                 return XMLSRun.Error;
             }
 
@@ -140,7 +140,7 @@ namespace XMLS
             }
             catch
             {
-                shell.ThrowError(node, name, 3);
+                shell.ThrowError(node, name, XError.VAR_FORMAT);
                 return XMLSRun.Error;
             }
             return XMLSRun.Continue;

@@ -17,7 +17,7 @@ namespace XMLS
             string value2;
             if ( !shell.GetValueString( value, out value2 ) )
             {
-                shell.ThrowError( node, value, 1 );
+                shell.ThrowError( node, value, XError.VAR_NOT_EXISTS );
                 return XMLSRun.Error;
             }
             // Only direct case children count, so cases of a nested switch are not matched; the

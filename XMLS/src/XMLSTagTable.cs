@@ -38,17 +38,17 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetValueInteger(index, out rowIndex))
 			{
-				shell.ThrowError(node, "index:" + index ,1);
+				shell.ThrowError(node, "index:" + index ,XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, "key:" + key, 1);
+				shell.ThrowError(node, "key:" + key, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// A wrong type, a row index out of range or an unknown column all end up as error code
@@ -68,7 +68,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, "ref:" + refValue, 3);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -80,7 +80,7 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			try
@@ -89,7 +89,7 @@ namespace XMLS
 			}
 			catch
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			return XMLSRun.Continue;
@@ -104,7 +104,7 @@ namespace XMLS
 			int end = 0;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			DataTable table;
@@ -114,13 +114,13 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			string strBegin = ((XmlElement)(node)).GetAttribute("begin");
 			if (strBegin != string.Empty && !shell.GetValueInteger(strBegin, out begin))
 			{
-				shell.ThrowError(node, strBegin, 1);
+				shell.ThrowError(node, strBegin, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// Negative begin values are clamped to 0, and a missing begin also means 0.
@@ -130,7 +130,7 @@ namespace XMLS
 			{
 				if(!shell.GetValueInteger(strEnd ,out end))
 				{
-					shell.ThrowError(node, strEnd, 1);
+					shell.ThrowError(node, strEnd, XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 				// end is capped at the row count but not raised; if end is not above begin, no
@@ -169,7 +169,7 @@ namespace XMLS
 			int end = 0;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, refValue, 1);
+				shell.ThrowError(node, refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			DataTable table;
@@ -179,12 +179,12 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetVar(format, out obj))
 			{
-				shell.ThrowError(node, format, 1);
+				shell.ThrowError(node, format, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			XMLSTextParse parser;
@@ -194,14 +194,14 @@ namespace XMLS
 			}
 			else
 			{
-				shell.ThrowError(node, format, 3);
+				shell.ThrowError(node, format, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 
 			string strBegin = ((XmlElement)(node)).GetAttribute("begin");
 			if (strBegin != string.Empty && !shell.GetValueInteger(strBegin, out begin))
 			{
-				shell.ThrowError(node, strBegin, 1);
+				shell.ThrowError(node, strBegin, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			begin = begin < 0 ? 0 : begin;
@@ -210,7 +210,7 @@ namespace XMLS
 			{
 				if(!shell.GetValueInteger(strEnd ,out end))
 				{
-					shell.ThrowError(node, strEnd, 1);
+					shell.ThrowError(node, strEnd, XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 				end = end > table.Rows.Count ? table.Rows.Count : end;

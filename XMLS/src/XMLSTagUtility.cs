@@ -54,7 +54,7 @@ namespace XMLS
 		{
 			if (result == null)
 			{
-				return shell.Error(node, "value:" + ((XmlElement)(node)).GetAttribute("value") + " key:" + ((XmlElement)(node)).GetAttribute("key"), 4);
+				return shell.Error(node, "value:" + ((XmlElement)(node)).GetAttribute("value") + " key:" + ((XmlElement)(node)).GetAttribute("key"), XError.VAR_BAD);
 			}
 			shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = result;
 			return XMLSRun.Continue;
@@ -66,13 +66,13 @@ namespace XMLS
 			value = ((XmlElement)(node)).GetAttribute("value");
 			if (!shell.GetValueString(value, out value))
 			{
-				shell.ThrowError(node, "value:" + ((XmlElement)(node)).GetAttribute("value"), 1);
+				shell.ThrowError(node, "value:" + ((XmlElement)(node)).GetAttribute("value"), XError.VAR_NOT_EXISTS);
 				return false;
 			}
 			key = ((XmlElement)(node)).GetAttribute("key");
 			if (!shell.GetValueString(key, out key))
 			{
-				shell.ThrowError(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), 1);
+				shell.ThrowError(node, "key:" + ((XmlElement)(node)).GetAttribute("key"), XError.VAR_NOT_EXISTS);
 				return false;
 			}
 			return true;
@@ -86,7 +86,7 @@ namespace XMLS
 			string src;
 			if (!shell.GetNodeSrc(node, out src))
 			{
-				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), 1);
+				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			DataTable table = XMLSXmlTable.LoadXmlTable(src + ".config");
@@ -108,18 +108,18 @@ namespace XMLS
 			object obj;
 			if (!shell.GetVar(refValue, out obj))
 			{
-				shell.ThrowError(node, "ref:" + refValue, 1);
+				shell.ThrowError(node, "ref:" + refValue, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (!(obj is DataTable))
 			{
-				shell.ThrowError(node, refValue, 3);
+				shell.ThrowError(node, refValue, XError.VAR_FORMAT);
 				return XMLSRun.Error;
 			}
 			string src;
 			if (!shell.GetNodeSrc(node, out src))
 			{
-				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), 1);
+				shell.ThrowError(node, "src:" + ((XmlElement)(node)).GetAttribute("src"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			bool saved = XMLSXmlTable.UpdateXmlTable(src + ".config", (DataTable)obj);

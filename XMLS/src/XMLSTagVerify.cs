@@ -81,12 +81,12 @@ namespace XMLS
 			string pattern = ((XmlElement)node).GetAttribute("pattern");
 			if (!shell.GetVarString(data, out data))
 			{
-				shell.ThrowError(node, "data:" + ((XmlElement)node).GetAttribute("data"), 1);
+				shell.ThrowError(node, "data:" + ((XmlElement)node).GetAttribute("data"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (!shell.GetValueString(pattern, out pattern))
 			{
-				shell.ThrowError(node, "pattern:" + ((XmlElement)node).GetAttribute("pattern"), 1);
+				shell.ThrowError(node, "pattern:" + ((XmlElement)node).GetAttribute("pattern"), XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// Regex.IsMatch is not anchored, so the pattern has to contain ^ and $ to require a
@@ -108,7 +108,7 @@ namespace XMLS
 			string text;
 			if (!shell.GetVarString(data,out text))
 			{
-				shell.ThrowError(node, data, 1);
+				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (text == string.Empty)
@@ -127,13 +127,13 @@ namespace XMLS
 			string text;
 			if (!shell.GetVarString(data,out text))
 			{
-				shell.ThrowError(node, data, 1);
+				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			int size;
 			if(!shell.GetValueInteger(sizeText,out size))
 			{
-				shell.ThrowError(node, sizeText, 1);
+				shell.ThrowError(node, sizeText, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// The value may have exactly size characters. A value longer than that fails.
@@ -152,7 +152,7 @@ namespace XMLS
 			object obj2;
 			if (!shell.GetVar(data,out obj2))
 			{
-				shell.ThrowError(node, data, 1);
+				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if (obj2 == null)
@@ -170,7 +170,7 @@ namespace XMLS
 			object obj2;
 			if (!shell.GetVar(data,out obj2))
 			{
-				shell.ThrowError(node, data, 1);
+				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// Non-string values are tested through ToString().
@@ -189,7 +189,7 @@ namespace XMLS
 			object obj2;
 			if (!shell.GetVar(data,out obj2))
 			{
-				shell.ThrowError(node, data, 1);
+				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if ((obj2 == null) || !IsNumeric(obj2.ToString()))
@@ -207,7 +207,7 @@ namespace XMLS
 			object obj2;
 			if (!shell.GetVar(data,out obj2))
 			{
-				shell.ThrowError(node, data, 1);
+				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			if ((obj2 == null) || !IsDateTime(obj2.ToString()))
@@ -231,26 +231,26 @@ namespace XMLS
 			// 获取验证的数据源
 			object obj1;
 			if (!shell.GetVar(source, out obj1)) {
-				shell.ThrowError(node, "ref:" + source, 1);
+				shell.ThrowError(node, "ref:" + source, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable table;
 			if (obj1 is Hashtable) {
 				table = (Hashtable)obj1;
 			} else {
-				return shell.Error(node, "ref:" + source, 3);
+				return shell.Error(node, "ref:" + source, XError.VAR_FORMAT);
 			}
 
 			// 获取验证字段规则
 			if (verify != string.Empty) {
 				if (!shell.GetVar(verify, out obj1)) {
-					shell.ThrowError(node, "verify:" + verify, 1);
+					shell.ThrowError(node, "verify:" + verify, XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 			}
 			XMLSVerify verifyXml = obj1 as XMLSVerify;
 			if (verifyXml == null) {
-				return shell.Error(node, "verify:" + verify, 3);
+				return shell.Error(node, "verify:" + verify, XError.VAR_FORMAT);
 			}
 
 			// Stops at the first field that fails. Fields with no rule in verifyXml are skipped.

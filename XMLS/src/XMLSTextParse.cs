@@ -436,7 +436,7 @@ namespace XMLS
                 }
                 else
                 {
-                    shell.ThrowError(node, data, 1);
+                    shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
                     return XMLSRun.Error;
                 }
             }
@@ -469,7 +469,7 @@ namespace XMLS
                                 }
                                 else
                                 {
-                                    shell.ThrowError(node, valueStr, 1);
+                                    shell.ThrowError(node, valueStr, XError.VAR_NOT_EXISTS);
                                     return XMLSRun.Error;
                                 }
 
@@ -494,7 +494,7 @@ namespace XMLS
                 }
                 else
                 {
-                    shell.ThrowError(node, valueStr, 1);
+                    shell.ThrowError(node, valueStr, XError.VAR_NOT_EXISTS);
                     return XMLSRun.Error;
                 }
             }
@@ -537,7 +537,7 @@ namespace XMLS
                                 }
                                 else
                                 {
-                                    shell.ThrowError(node, valueStr, 1);
+                                    shell.ThrowError(node, valueStr, XError.VAR_NOT_EXISTS);
                                     return XMLSRun.Error;
                                 }
 
@@ -562,7 +562,7 @@ namespace XMLS
                 }
                 else
                 {
-                    shell.ThrowError(node, valueStr, 1);
+                    shell.ThrowError(node, valueStr, XError.VAR_NOT_EXISTS);
                     return XMLSRun.Error;
                 }
             }
@@ -685,7 +685,7 @@ namespace XMLS
                             }
                             else
                             {
-                                shell.ThrowError(node, buildTmp, 1);
+                                shell.ThrowError(node, buildTmp, XError.VAR_NOT_EXISTS);
                                 return XMLSRun.Error;
                             }
                             // A variable's value that goes into the SQL without quotes must be a
@@ -693,7 +693,7 @@ namespace XMLS
                             VerifyField vfVar = fields == null ? null : fields.GetVerifyField(preField);
                             if ((vfVar == null ? !bFieldValid : vfVar.Type == VerifyType.Num) && !XMLSTagVerify.IsNumeric(buildTmp))
                             {
-                                shell.ThrowError(node, preField + ":" + buildTmp, 4);
+                                shell.ThrowError(node, preField + ":" + buildTmp, XError.VAR_BAD);
                                 return XMLSRun.Error;
                             }
                         }
