@@ -6,7 +6,7 @@ namespace XMLS
 {
     public class XMLSSecurity
     {
-        private static Byte[] Keys = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+        private static Byte[] IV = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
         public XMLSSecurity()
         { }
@@ -16,7 +16,7 @@ namespace XMLS
             try
             {
                 Byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
-                Byte[] rgbIV = Keys;
+                Byte[] rgbIV = IV;
                 Byte[] inputByteArray = Encoding.UTF8.GetBytes(encryptString);
                 DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
                 System.IO.MemoryStream mStream = new System.IO.MemoryStream();
@@ -37,7 +37,7 @@ namespace XMLS
             try
             {
                 Byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8));
-                Byte[] rgbIV = Keys;
+                Byte[] rgbIV = IV;
                 Byte[] inputByteArray = Convert.FromBase64String(decryptString);
                 DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
                 System.IO.MemoryStream mStream = new System.IO.MemoryStream();

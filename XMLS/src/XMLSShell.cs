@@ -840,37 +840,35 @@ namespace XMLS
         /// </summary>
         public string ConvertRelativeUrl(string urlBase, string urlRelative)
         {
-            string urlRelative2 = urlRelative;
-            string[] arrMRURL1 = urlRelative2.Split(new char[] { '/' });
-            int iMRCount2 = 0;
-            for (int iMRCount1 = 0; iMRCount1 < arrMRURL1.Length; iMRCount1++)
+            string[] relativeParts = urlRelative.Split(new char[] { '/' });
+            int upCount = 0;
+            for (int i = 0; i < relativeParts.Length; i++)
             {
-                if (arrMRURL1[iMRCount1] == "..")
+                if (relativeParts[i] == "..")
                 {
-                    iMRCount2++;
+                    upCount++;
                 }
                 else
                 {
                     break;
                 }
             }
-            string BCUrl = urlBase;
-            string[] arrCurURL1 = BCUrl.Split(new char[] { '/' });
+            string[] baseParts = urlBase.Split(new char[] { '/' });
             StringBuilder newURL = new StringBuilder();
             // Goes negative when urlRelative has more ".." segments than urlBase has folders, so
             // this loop adds nothing: base "page" with "../x" gives "x". An empty urlRelative
             // yields the base folder with a trailing slash, e.g. "a/b/".
-            int PathLength = arrCurURL1.Length - iMRCount2 - 1;
+            int PathLength = baseParts.Length - upCount - 1;
             for (int iPLength = 0; iPLength < PathLength; iPLength++)
             {
-                newURL.Append(arrCurURL1[iPLength] + "/");
+                newURL.Append(baseParts[iPLength] + "/");
             }
-            PathLength = arrMRURL1.Length - 1;
-            for (int jCount = iMRCount2; jCount < PathLength; jCount++)
+            PathLength = relativeParts.Length - 1;
+            for (int jCount = upCount; jCount < PathLength; jCount++)
             {
-                newURL.Append(arrMRURL1[jCount] + "/");
+                newURL.Append(relativeParts[jCount] + "/");
             }
-            newURL.Append(arrMRURL1[PathLength]);
+            newURL.Append(relativeParts[PathLength]);
             return newURL.ToString();
         }
 

@@ -67,14 +67,14 @@ namespace XMLS
 			int PageSize = pageSize;
 			if (PageCount == startIndex && totleNumber % pageSize > 0) 
 				PageSize = totleNumber % pageSize;
-			int SAll = startIndex*pageSize;
+			int TopCount = startIndex*pageSize;
 			if (condition == string.Empty)
                 condition = "1<2";
 			StringBuilder sql = new StringBuilder();
 			sql.Append("select * from (select top ");
 			sql.Append(PageSize);
 			sql.Append(" * from (select top ");
-			sql.Append(SAll);
+			sql.Append(TopCount);
 			sql.Append(" ");
 			sql.Append(columns);
 			sql.Append(" from ");

@@ -46,25 +46,25 @@ namespace XMLS
 			}
 			string varName = ((XmlElement)node).GetAttribute("name");
 			string varList = ((XmlElement)node).GetAttribute("var");
-			string varList2;
-			string[] svarList1,svarList2;
+			string funcVarList;
+			string[] funcVars,callVars;
 			if (varList != string.Empty)
 			{
 				//Sub function setting XmlAttribute 'var'.
-				varList2 = ((XmlElement)func.Node).GetAttribute("var");
-				if (varList2 != string.Empty)
+				funcVarList = ((XmlElement)func.Node).GetAttribute("var");
+				if (funcVarList != string.Empty)
 				{
-					svarList1 = varList2.Split(',');
-					svarList2 = varList.Split(',');
-					if (svarList2.Length != svarList1.Length)
+					funcVars = funcVarList.Split(',');
+					callVars = varList.Split(',');
+					if (callVars.Length != funcVars.Length)
 						return shell.Error(node,"var:"+varList,8);
 					//transfer to sub shell.
-					for (int k=0;k<svarList2.Length;k++)
+					for (int k=0;k<callVars.Length;k++)
 					{
-						if (shell.GetValue(svarList2[k],out varValue))
-							subShell.VarTable[svarList1[k]] = varValue;
+						if (shell.GetValue(callVars[k],out varValue))
+							subShell.VarTable[funcVars[k]] = varValue;
 						else
-							return shell.Error(node,svarList2[k],XError.VAR_NOT_EXISTS);
+							return shell.Error(node,callVars[k],XError.VAR_NOT_EXISTS);
 					}
 				}
 			}

@@ -246,16 +246,15 @@ namespace XMLS
 
         #region 任意的html标记
         /// <summary>
-        /// Builds an arbitrary element named tagType. Unlike the other builders, "name" here is the
-        /// stored variable and "appendTo" goes into varName, so the roles of the two locals are
-        /// swapped relative to TagMethodInput.
+        /// Builds an arbitrary element named tagType. Like the other builders, it stores the result
+        /// in the variable named by "name", or appends it to the one named by "appendTo".
         /// </summary>
         public static XMLSRun TagMethodTag(XMLSShell shell, XmlNode node, string tagType)
         {
             string theValue;
-            string asvarName = string.Empty;
-            object returnValue;
             string varName = string.Empty;
+            object returnValue;
+            string asvarName = string.Empty;
             string theName = string.Empty;
 
             string format = ((XmlElement)node).GetAttribute("format");
@@ -292,11 +291,11 @@ namespace XMLS
                 switch (attributeName)
                 {
                     case "name":
-                        asvarName = attribute.Value;
+                        varName = attribute.Value;
                         break;
                         
                     case "appendTo":
-                        varName = attribute.Value;
+                        asvarName = attribute.Value;
                         break;
                        
                     case "theName":
@@ -381,9 +380,9 @@ namespace XMLS
                 varMap["HTML"] = varValue.ToString();
             }
 
-            if (varName != string.Empty)
+            if (asvarName != string.Empty)
             {
-                if (shell.GetVar(varName, out returnValue))
+                if (shell.GetVar(asvarName, out returnValue))
                 {
                     if (returnValue is StringBuilder)
                     {
@@ -403,20 +402,20 @@ namespace XMLS
                             StringBuilder newBuilder = new StringBuilder();
                             newBuilder.Append(returnValue);
                             textParse.ParseText(varMap, newBuilder);
-                            shell.VarTable[varName] = newBuilder.ToString();
+                            shell.VarTable[asvarName] = newBuilder.ToString();
                         }
                         else
                         {
                             StringBuilder newBuilder = new StringBuilder();
                             newBuilder.Append(returnValue);
                             newBuilder.Append(varValue.ToString());
-                            shell.VarTable[varName] = newBuilder.ToString();
+                            shell.VarTable[asvarName] = newBuilder.ToString();
                         }
                     }
                 }
                 else
                 {
-                    return shell.Error(node, "appendTo:" + varName, XError.VAR_NOT_EXISTS);
+                    return shell.Error(node, "appendTo:" + asvarName, XError.VAR_NOT_EXISTS);
                 }
             }
             else
@@ -425,11 +424,11 @@ namespace XMLS
                 {
                     StringBuilder bulider = new StringBuilder();
                     textParse.ParseText(varMap, bulider);
-                    shell.VarTable[asvarName] = bulider.ToString();
+                    shell.VarTable[varName] = bulider.ToString();
                 }
                 else
                 {
-                    shell.VarTable[asvarName] = varValue.ToString();
+                    shell.VarTable[varName] = varValue.ToString();
                 }
             }
             return XMLSRun.Continue;

@@ -126,7 +126,7 @@ namespace XMLS
 					}
                     break;
             }
-            XMLSRun error = XMLSRun.Continue;
+            XMLSRun result = XMLSRun.Continue;
             if (bRes)
             {
                 // When there is no then child, the tag's own children run as the true branch; the
@@ -134,11 +134,11 @@ namespace XMLS
                 XmlNode child = node.SelectSingleNode("then");
                 if (child != null)
                 {
-                    error = shell.ParseXml(child);
+                    result = shell.ParseXml(child);
                 }
                 else
                 {
-                    error = shell.ParseXml(node);
+                    result = shell.ParseXml(node);
                 }
             }
             else
@@ -146,10 +146,10 @@ namespace XMLS
                 XmlNode child = node.SelectSingleNode("else");
                 if (child != null)
                 {
-                    error = shell.ParseXml(child);
+                    result = shell.ParseXml(child);
                 }
             }
-            return error;
+            return result;
 		}
 	}
 }

@@ -149,8 +149,8 @@ namespace XMLS
 				}
 				else if(refTemp is System.Data.DataRow)
 				{
-					System.Data.DataRow dataTable=refTemp as System.Data.DataRow;
-					formatText.ParseText(dataTable,refBuf);
+					System.Data.DataRow dataRow=refTemp as System.Data.DataRow;
+					formatText.ParseText(dataRow,refBuf);
 				}
 				else
 				{

@@ -149,13 +149,13 @@ namespace XMLS
 		public static XMLSRun TagMethodNull(XMLSShell shell, XmlNode node)
 		{
 			string data = ((XmlElement)node).GetAttribute("data");
-			object obj2;
-			if (!shell.GetVar(data,out obj2))
+			object value;
+			if (!shell.GetVar(data,out value))
 			{
 				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
-			if (obj2 == null)
+			if (value == null)
 			{
 				if (node.HasChildNodes)
 					return shell.ParseXml(node);
@@ -167,14 +167,14 @@ namespace XMLS
 		public static XMLSRun TagMethodNullOrEmpty(XMLSShell shell, XmlNode node)
 		{
 			string data = ((XmlElement)node).GetAttribute("data");
-			object obj2;
-			if (!shell.GetVar(data,out obj2))
+			object value;
+			if (!shell.GetVar(data,out value))
 			{
 				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			// Non-string values are tested through ToString().
-			if ((obj2 == null) || (obj2.ToString() == string.Empty))
+			if ((value == null) || (value.ToString() == string.Empty))
 			{
 				if (node.HasChildNodes)
 					return shell.ParseXml(node);
@@ -186,13 +186,13 @@ namespace XMLS
 		public static XMLSRun TagMethodNotNumeric(XMLSShell shell, XmlNode node)
 		{
 			string data = ((XmlElement)node).GetAttribute("data");
-			object obj2;
-			if (!shell.GetVar(data,out obj2))
+			object value;
+			if (!shell.GetVar(data,out value))
 			{
 				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
-			if ((obj2 == null) || !IsNumeric(obj2.ToString()))
+			if ((value == null) || !IsNumeric(value.ToString()))
 			{
 				if (node.HasChildNodes)
 					return shell.ParseXml(node);
@@ -204,13 +204,13 @@ namespace XMLS
 		public static XMLSRun TagMethodNotDate(XMLSShell shell, XmlNode node)
 		{
 			string data = ((XmlElement)node).GetAttribute("data");
-			object obj2;
-			if (!shell.GetVar(data,out obj2))
+			object value;
+			if (!shell.GetVar(data,out value))
 			{
 				shell.ThrowError(node, data, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
-			if ((obj2 == null) || !IsDateTime(obj2.ToString()))
+			if ((value == null) || !IsDateTime(value.ToString()))
 			{
 				if (node.HasChildNodes)
 					return shell.ParseXml(node);
@@ -229,26 +229,26 @@ namespace XMLS
 			string verify = ((XmlElement)node).GetAttribute("verify");
 
 			// 获取验证的数据源
-			object obj1;
-			if (!shell.GetVar(source, out obj1)) {
+			object obj;
+			if (!shell.GetVar(source, out obj)) {
 				shell.ThrowError(node, "ref:" + source, XError.VAR_NOT_EXISTS);
 				return XMLSRun.Error;
 			}
 			Hashtable table;
-			if (obj1 is Hashtable) {
-				table = (Hashtable)obj1;
+			if (obj is Hashtable) {
+				table = (Hashtable)obj;
 			} else {
 				return shell.Error(node, "ref:" + source, XError.VAR_FORMAT);
 			}
 
 			// 获取验证字段规则
 			if (verify != string.Empty) {
-				if (!shell.GetVar(verify, out obj1)) {
+				if (!shell.GetVar(verify, out obj)) {
 					shell.ThrowError(node, "verify:" + verify, XError.VAR_NOT_EXISTS);
 					return XMLSRun.Error;
 				}
 			}
-			XMLSVerify verifyXml = obj1 as XMLSVerify;
+			XMLSVerify verifyXml = obj as XMLSVerify;
 			if (verifyXml == null) {
 				return shell.Error(node, "verify:" + verify, XError.VAR_FORMAT);
 			}
