@@ -32,8 +32,7 @@ namespace XMLS
 		/// </summary>
 		public void AddInParam(string paramName, SqlDataType dbType, int dbSize, object dbValue)
 		{
-			SqlDataValue sqlDataValue;
-			sqlDataValue = default(SqlDataValue);
+			SqlDataValue sqlDataValue = default(SqlDataValue);
 			sqlDataValue.Name = paramName;
 			sqlDataValue.Direction = ParameterDirection.Input;
 			sqlDataValue.Size = dbSize;
@@ -48,8 +47,7 @@ namespace XMLS
 		/// </summary>
 		public void AddOutParam(string paramName, SqlDataType dbType, int dbSize)
 		{
-			SqlDataValue sqlDataValue;
-			sqlDataValue = default(SqlDataValue);
+			SqlDataValue sqlDataValue = default(SqlDataValue);
 			sqlDataValue.Name = paramName;
             sqlDataValue.Direction = ParameterDirection.Output;
 			sqlDataValue.Size = dbSize;
@@ -59,8 +57,7 @@ namespace XMLS
 
 		public void AddParam(string paramName, SqlDataType dbType, int dbSize, ParameterDirection dataDirection, object dbValue)
 		{
-			SqlDataValue sqlDataValue;
-			sqlDataValue = default(SqlDataValue);
+			SqlDataValue sqlDataValue = default(SqlDataValue);
 			sqlDataValue.Name = paramName;
 			sqlDataValue.Direction = dataDirection;
 			sqlDataValue.Size = dbSize;

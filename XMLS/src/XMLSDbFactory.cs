@@ -214,7 +214,7 @@ namespace XMLS
             // A name missing from the list throws KeyNotFoundException instead of returning null.
             lock (connectionList)
             {
-                return (XMLSDbProvider)connectionList[connectionName];
+                return connectionList[connectionName];
             }
         }
 

@@ -96,13 +96,11 @@ namespace XMLS
 
                 p_fs.Seek(0, System.IO.SeekOrigin.Begin);
 
-                byte byte1 = Convert.ToByte(p_fs.ReadByte());
-                start1 = byte1.ToString("X");
+                start1 = Convert.ToByte(p_fs.ReadByte()).ToString("X");
 
                 if (p_fs.Length >= 2)
                 {
-                    byte byte2 = Convert.ToByte(p_fs.ReadByte());
-                    start2 = byte2.ToString("X");
+                    start2 = Convert.ToByte(p_fs.ReadByte()).ToString("X");
                 }
                 if (p_fs.Length >= 3)
                 {

@@ -165,8 +165,7 @@ namespace XMLS
                 }
                 else
                 {
-                    XmlElement xmlNode = null;
-                    xmlNode = xmlDoc.CreateElement("item");
+                    XmlElement xmlNode = xmlDoc.CreateElement("item");
                     xmlNode.SetAttribute("name", name);
                     xmlNode.InnerText = value;
                     xmlDoc.DocumentElement.AppendChild(xmlNode);

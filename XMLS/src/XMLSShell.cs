@@ -107,7 +107,6 @@ namespace XMLS
                         func.Type = XMLSFuncType.Function;
                     }
                     func.Node = node;
-                    func.Name = ((XmlElement)node).GetAttribute("name");
                     // A later element with the same name replaces an earlier one, even one from
                     // another file. An element with no name attribute registers under the empty
                     // string.
@@ -164,7 +163,6 @@ namespace XMLS
                         func.Type = XMLSFuncType.Function;
                     }
                     func.Node = node;
-                    func.Name = ((XmlElement)node).GetAttribute("name");
                     Instance.Function[((XmlElement)node).GetAttribute("name")] = func;
                 }
             }

@@ -1084,11 +1084,8 @@ namespace XMLS
                         }
                         break;
 
-                    // These two reads are discarded. A map always uses its key as the label and
-                    // its value as the option value.
+                    // A map always uses its key as the label and its value as the option value.
                     case "optionMap":
-                        ((XmlElement)childNode).GetAttribute("valueField");
-                        ((XmlElement)childNode).GetAttribute("textField");
                         if (!shell.GetVar(((XmlElement)childNode).GetAttribute("data"), out returnValue))
                         {
                             return shell.Error(node, ((XmlElement)childNode).GetAttribute("data"), XError.VAR_NOT_EXISTS);

@@ -402,7 +402,7 @@ namespace XMLS
 			{
 				Hashtable hash = (Hashtable)obj;
 				// The key list is a snapshot; later changes to the map do not change it.
-				shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = new ArrayList(((Hashtable)obj).Keys) ;
+				shell.VarTable[((XmlElement)(node)).GetAttribute("name")] = new ArrayList(hash.Keys) ;
 			}
 			catch
 			{

@@ -80,7 +80,7 @@ namespace XMLS
             double d = (double)o;
             // Math.Round uses banker's rounding by default, so Math.Round(2.5, 0) is 2 and digits
             // must be 0 to 15 or it throws.
-            shell.VarTable[((XmlElement)node).GetAttribute("name")] = (object)Math.Round(d, iDigits);
+            shell.VarTable[((XmlElement)node).GetAttribute("name")] = Math.Round(d, iDigits);
 
             return XMLSRun.Continue;
         }

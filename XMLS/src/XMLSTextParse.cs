@@ -443,7 +443,6 @@ namespace XMLS
 
             StringBuilder buffer = new StringBuilder();
             int field_begin = 0;
-            int field_Identifier = 0;
             bool isConvert = false;
             for (int i = 0; i < data.Length; i++)
             {
@@ -475,7 +474,6 @@ namespace XMLS
 
                                 field_begin = i;
 
-                                field_Identifier++;
                                 isConvert = false;
                                 break;
                             }
@@ -511,7 +509,6 @@ namespace XMLS
         {
             StringBuilder buffer = new StringBuilder();
             int field_begin = 0;
-            int field_Identifier = 0;
             bool isConvert = false;
             for (int i = 0; i < data.Length; i++)
             {
@@ -543,7 +540,6 @@ namespace XMLS
 
                                 field_begin = i;
 
-                                field_Identifier++;
                                 isConvert = false;
                                 break;
                             }
