@@ -252,9 +252,9 @@ namespace XMLS
         public static XMLSRun TagMethodTag(XMLSShell shell, XmlNode node, string tagType)
         {
             string theValue;
-            string varName = string.Empty;
-            object returnValue;
             string asvarName = string.Empty;
+            object returnValue;
+            string varName = string.Empty;
             string theName = string.Empty;
 
             string format = ((XmlElement)node).GetAttribute("format");
